@@ -10,10 +10,8 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine;
 
-[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
-public enum Space { World, Self }
 
 public class Object
 {
@@ -44,15 +42,9 @@ public class Object
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, true, position, rotation);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, true, position, rotation);
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-    {
-        var found = EngineLoop.gameObjects.Where(g => !g.destroyed && (findObjectsInactive == FindObjectsInactive.Include || g.activeInHierarchy))
-            .SelectMany(g => g.components.Cast<Object>().Prepend(g)).OfType<T>();
-        return (sortMode == FindObjectsSortMode.InstanceID ? found.OrderBy(o => o.GetInstanceID()) : found).ToArray();
-    }
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+        => EngineLoop.gameObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().OrderBy(o => o.GetInstanceID()).ToArray();
     public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-    public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 }
 
 public class Component : Object
@@ -65,11 +57,9 @@ public class Component : Object
     internal virtual bool IsEnabledSelf => true;
     public T GetComponent<T>() => owner.GetComponent<T>();
     public Component GetComponent(Type type) => owner.GetComponent(type);
-    public T[] GetComponents<T>() => owner.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
     internal override void DestroyNow()
     {
         if (destroyed || this is Transform) return;
@@ -97,11 +87,10 @@ public class MonoBehaviour : Behaviour
 
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type)
+    public static T CreateInstance<T>() where T : ScriptableObject
     {
-        var created = (ScriptableObject)Activator.CreateInstance(type, true);
-        var messages = Messages.For(type);
+        var created = (T)Activator.CreateInstance(typeof(T), true);
+        var messages = Messages.For(typeof(T));
         EngineLoop.Call(created, messages.Awake);
         EngineLoop.Call(created, messages.OnEnable);
         return created;
@@ -110,10 +99,8 @@ public class ScriptableObject : Object
 
 public class TextAsset : Object
 {
-    public TextAsset() : this("") { }
     public TextAsset(string text) => this.text = text;
     public string text { get; }
-    public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
 }
 
 public static class Resources
@@ -165,9 +152,7 @@ public sealed class GameObject : Object
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type componentType)
     {
-        foreach (var required in componentType.GetCustomAttributes<RequireComponent>(true))
-            foreach (var type in new[] { required.m_Type0, required.m_Type1, required.m_Type2 })
-                if (type is not null && !GetComponent(type)) AddComponent(type);
+        foreach (var required in componentType.GetCustomAttributes<RequireComponent>(true)) if (!GetComponent(required.m_Type0)) AddComponent(required.m_Type0);
         var component = (Component)Activator.CreateInstance(componentType, true);
         Attach(component);
         EngineLoop.WakeComponent(component);
@@ -175,11 +160,9 @@ public sealed class GameObject : Object
     }
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-    public T[] GetComponents<T>() => components.OfType<T>().ToArray();
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component is not null; }
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Hierarchy(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
-    public T GetComponentInParent<T>() { for (var t = transform; t is not null; t = t.parent) if (t.gameObject.TryGetComponent(out T found)) return found; return default; }
     internal IEnumerable<GameObject> Hierarchy(bool includeInactive = true)
     {
         if (!includeInactive && !activeInHierarchy) yield break;
@@ -202,17 +185,15 @@ public class Transform : Component, IEnumerable
 {
     internal readonly List<Transform> children = new();
     Transform parentTransform;
-    Vector3 localPositionValue, localScaleValue = Vector3.one;
-    Quaternion localRotationValue = Quaternion.identity;
     internal Transform() { }
-    public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
-    public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value; }
-    public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-    public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotationValue = Quaternion.Euler(value); }
-    public Vector3 position { get => parentTransform is null ? localPositionValue : parentTransform.TransformPoint(localPositionValue); set => localPositionValue = parentTransform is null ? value : parentTransform.InverseTransformPoint(value); }
-    public Quaternion rotation { get => parentTransform is null ? localRotationValue : parentTransform.rotation * localRotationValue; set => localRotationValue = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
+    public Vector3 localPosition { get; set; }
+    public Quaternion localRotation { get; set; } = Quaternion.identity;
+    public Vector3 localScale { get; set; } = Vector3.one;
+    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+    public Vector3 position { get => parentTransform is null ? localPosition : parentTransform.TransformPoint(localPosition); set => localPosition = parentTransform is null ? value : parentTransform.InverseTransformPoint(value); }
+    public Quaternion rotation { get => parentTransform is null ? localRotation : parentTransform.rotation * localRotation; set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 lossyScale => parentTransform is null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
+    public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
@@ -220,7 +201,6 @@ public class Transform : Component, IEnumerable
     public Transform root => parentTransform is null ? this : parentTransform.root;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public Transform Find(string name) => children.FirstOrDefault(c => c.name == name);
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     public void SetParent(Transform parent) => SetParent(parent, true);
     public void SetParent(Transform parent, bool worldPositionStays)
@@ -236,32 +216,24 @@ public class Transform : Component, IEnumerable
             position = worldPosition;
             rotation = worldRotation;
             var parentScale = parent is null ? Vector3.one : parent.lossyScale;
-            localScaleValue = new Vector3(worldScale.x / parentScale.x, worldScale.y / parentScale.y, worldScale.z / parentScale.z);
+            localScale = new Vector3(worldScale.x / parentScale.x, worldScale.y / parentScale.y, worldScale.z / parentScale.z);
         }
         EngineLoop.ActiveChanged(gameObject, was);
     }
-    public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     public Vector3 TransformPoint(Vector3 point)
     {
-        var local = localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, point);
+        var local = localPosition + localRotation * Vector3.Scale(localScale, point);
         return parentTransform is null ? local : parentTransform.TransformPoint(local);
     }
     public Vector3 InverseTransformPoint(Vector3 point)
     {
-        var local = Quaternion.Inverse(localRotationValue) * ((parentTransform is null ? point : parentTransform.InverseTransformPoint(point)) - localPositionValue);
-        return new Vector3(local.x / localScaleValue.x, local.y / localScaleValue.y, local.z / localScaleValue.z);
+        var local = Quaternion.Inverse(localRotation) * ((parentTransform is null ? point : parentTransform.InverseTransformPoint(point)) - localPosition);
+        return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
     }
     public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public void Translate(Vector3 translation) => position += TransformDirection(translation);
-    public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo)
-    {
-        if (relativeTo == Space.Self) localRotationValue *= Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-    public void Rotate(Vector3 eulers) => localRotationValue *= Quaternion.Euler(eulers);
-    public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
+    public void Rotate(Vector3 axis, float angle) => localRotation *= Quaternion.AngleAxis(angle, axis);
+    public void Rotate(Vector3 eulers) => localRotation *= Quaternion.Euler(eulers);
     public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
     public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
@@ -349,7 +321,7 @@ static class Cloner
         for (var type = source.GetType(); type is not null && Array.IndexOf(engineBases, type) < 0; type = type.BaseType)
             foreach (var field in type.GetFields(Fields))
             {
-                if (typeof(Delegate).IsAssignableFrom(field.FieldType) || !all && (field.IsInitOnly || field.IsNotSerialized || !field.IsPublic && !field.IsDefined(typeof(SerializeField)))) continue;
+                if (typeof(Delegate).IsAssignableFrom(field.FieldType) || !all && (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute)) || !field.IsPublic && !field.IsDefined(typeof(SerializeField)))) continue;
                 var value = Copy(field.GetValue(source), map, all, out bool copied);
                 if (copied) field.SetValue(target, value);
             }

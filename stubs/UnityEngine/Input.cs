@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine
 {
@@ -13,7 +12,7 @@ namespace UnityEngine
         None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0 = 323, Mouse1, Mouse2,
     }
 
@@ -30,10 +29,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => !current.Contains(key) && previous.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => current.Count > 0;
-        public static bool anyKeyDown => current.Any(k => !previous.Contains(k));
-        public static Vector3 mousePosition { get; set; }
         internal static bool WasHeld(KeyCode key) => previous.Contains(key);
         internal static void BeginFrame()
         {
@@ -47,56 +42,40 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.InputSystem.Utilities
-{
-    public sealed class InputControlObservable
-    {
-        internal readonly List<Action<InputControl>> once = new();
-        public IDisposable CallOnce(Action<InputControl> action) { once.Add(action); return new Subscription(() => once.Remove(action)); }
-        sealed class Subscription : IDisposable { readonly Action dispose; public Subscription(Action dispose) => this.dispose = dispose; public void Dispose() => dispose(); }
-    }
-}
-
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
-
-    public class InputControl
+    public sealed class InputControl
     {
-        internal InputControl(KeyCode key) { this.key = key; name = PathOf(key); path = (key >= KeyCode.Mouse0 ? "/Mouse/" : "/Keyboard/") + name; }
-        internal readonly KeyCode key;
+        internal InputControl(KeyCode key) => name = key >= KeyCode.Mouse0 ? "Mouse/" + key : "Keyboard/" + key;
         public string name { get; }
-        public string path { get; }
+        public string path => "/" + name;
         public override string ToString() => path;
-        static readonly Dictionary<string, KeyCode> special = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ["enter"] = KeyCode.Return, ["leftCtrl"] = KeyCode.LeftControl, ["rightCtrl"] = KeyCode.RightControl, ["leftButton"] = KeyCode.Mouse0, ["rightButton"] = KeyCode.Mouse1, ["middleButton"] = KeyCode.Mouse2,
-        };
         internal static KeyCode KeyOf(string bindingPath)
         {
             var control = bindingPath?.Substring(bindingPath.LastIndexOf('/') + 1) ?? "";
-            if (special.TryGetValue(control, out var key)) return key;
             if (control.Length == 1 && char.IsDigit(control[0])) return KeyCode.Alpha0 + (control[0] - '0');
-            return Enum.TryParse(control, true, out key) ? key : KeyCode.None;
+            int mouse = Array.IndexOf(new[] { "leftButton", "rightButton", "middleButton" }, control);
+            return mouse >= 0 ? KeyCode.Mouse0 + mouse : control == "enter" ? KeyCode.Return : Enum.TryParse(control.Replace("Ctrl", "Control"), true, out KeyCode key) ? key : KeyCode.None;
         }
-        static string PathOf(KeyCode key) => special.FirstOrDefault(p => p.Value == key).Key
-            ?? (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9 ? ((int)(key - KeyCode.Alpha0)).ToString() : char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1));
+    }
+
+    public sealed class AnyButtonPressObservable
+    {
+        internal readonly List<Action<InputControl>> once = new();
+        public IDisposable CallOnce(Action<InputControl> action) { once.Add(action); return new Subscription { dispose = () => once.Remove(action) }; }
+        sealed class Subscription : IDisposable { internal Action dispose; public void Dispose() => dispose(); }
     }
 
     public static class InputSystem
     {
-        public static readonly InputControlObservable onAnyButtonPress = new();
+        public static readonly AnyButtonPressObservable onAnyButtonPress = new();
         internal static readonly List<InputAction> enabledActions = new();
         internal static void Reset() { onAnyButtonPress.once.Clear(); enabledActions.Clear(); }
         internal static void Frame(KeyCode firstDown)
         {
-            if (firstDown != KeyCode.None && onAnyButtonPress.once.Count > 0)
-            {
-                var callbacks = onAnyButtonPress.once.ToArray();
-                onAnyButtonPress.once.Clear();
-                foreach (var callback in callbacks) callback(new InputControl(firstDown));
-            }
+            var callbacks = onAnyButtonPress.once.ToArray();
+            if (firstDown != KeyCode.None) onAnyButtonPress.once.Clear(); else callbacks = Array.Empty<Action<InputControl>>();
+            foreach (var callback in callbacks) callback(new InputControl(firstDown));
             foreach (var action in enabledActions.ToArray()) action.Frame();
         }
     }
@@ -105,83 +84,60 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<KeyCode> buttons = new();
         internal readonly List<(KeyCode key, string part)> parts = new();
-        internal InputAction(string name, InputActionType type, InputActionMap map) { this.name = name; this.type = type; actionMap = map; }
+        internal InputAction(string name) => this.name = name;
         public string name { get; }
-        public InputActionType type { get; }
-        public InputActionMap actionMap { get; }
         public bool enabled { get; private set; }
-        public event Action<CallbackContext> started, performed, canceled;
+        public event Action<CallbackContext> performed;
         public void Enable() { if (!enabled) InputSystem.enabledActions.Add(this); enabled = true; }
         public void Disable() { InputSystem.enabledActions.Remove(this); enabled = false; }
         IEnumerable<KeyCode> Keys => buttons.Concat(parts.Select(p => p.key));
         public bool IsPressed() => enabled && Keys.Any(Input.GetKey);
         public bool WasPressedThisFrame() => IsPressed() && !Keys.Any(Input.WasHeld);
-        public bool WasReleasedThisFrame() => enabled && !Keys.Any(Input.GetKey) && Keys.Any(Input.WasHeld);
-        public bool triggered => WasPressedThisFrame();
+        internal void Frame() { if (WasPressedThisFrame()) performed?.Invoke(new CallbackContext(this)); }
         public T ReadValue<T>() where T : struct
         {
             if (!enabled) return default;
             float part(string name) => parts.Any(p => p.part == name && Input.GetKey(p.key)) ? 1f : 0f;
             var vector = new Vector2(part("right") - part("left"), part("up") - part("down")).normalized;
-            float axis = parts.Count > 0 ? part("positive") - part("negative") + vector.magnitude : buttons.Any(Input.GetKey) ? 1f : 0f;
+            float axis = parts.Count > 0 ? vector.magnitude : buttons.Any(Input.GetKey) ? 1f : 0f;
             object value = typeof(T) == typeof(Vector2) ? vector : typeof(T) == typeof(float) ? axis : typeof(T) == typeof(bool) ? axis != 0 : default(T);
             return (T)value;
         }
-        internal void Frame()
-        {
-            var context = new CallbackContext(this);
-            if (WasPressedThisFrame()) { started?.Invoke(context); performed?.Invoke(context); }
-            else if (WasReleasedThisFrame()) canceled?.Invoke(context);
-        }
-        public override string ToString() => $"{actionMap?.name}/{name}";
 
         public readonly struct CallbackContext
         {
             internal CallbackContext(InputAction action) => this.action = action;
             public InputAction action { get; }
-            public InputControl control => action.Keys.Where(Input.GetKey).Select(k => new InputControl(k)).FirstOrDefault();
-            public bool started => action.WasPressedThisFrame();
-            public bool performed => action.WasPressedThisFrame();
-            public bool canceled => action.WasReleasedThisFrame();
+            public bool performed => true;
             public T ReadValue<T>() where T : struct => action.ReadValue<T>();
-            public bool ReadValueAsButton() => action.ReadValue<float>() > 0.5f;
         }
     }
 
     public sealed class InputActionMap
     {
-        readonly List<InputAction> actionList = new();
-        public InputActionMap(string name) => this.name = name;
+        internal readonly List<InputAction> actionList = new();
+        internal InputActionMap(string name) => this.name = name;
         public string name { get; }
         public IReadOnlyList<InputAction> actions => actionList;
         public bool enabled => actionList.Any(a => a.enabled);
         public void Enable() { foreach (var action in actionList) action.Enable(); }
         public void Disable() { foreach (var action in actionList) action.Disable(); }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-            => actionList.FirstOrDefault(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase))
-               ?? (throwIfNotFound ? throw new ArgumentException($"Cannot find action '{actionNameOrId}' in '{name}'") : null);
-        public InputAction AddAction(string name, InputActionType type = InputActionType.Value) { var action = new InputAction(name, type, this); actionList.Add(action); return action; }
+            => actionList.FirstOrDefault(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase)) ?? (throwIfNotFound ? throw new ArgumentException($"Cannot find action '{actionNameOrId}'") : null);
     }
 
     public class InputActionAsset : ScriptableObject
     {
         readonly List<InputActionMap> maps = new();
         public IReadOnlyList<InputActionMap> actionMaps => maps;
-        public bool enabled => maps.Any(m => m.enabled);
-        public void Enable() { foreach (var map in maps) map.Enable(); }
-        public void Disable() { foreach (var map in maps) map.Disable(); }
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
-            => maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase))
-               ?? (throwIfNotFound ? throw new ArgumentException($"Cannot find action map '{nameOrId}' in '{name}'") : null);
+            => maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase)) ?? (throwIfNotFound ? throw new ArgumentException($"Cannot find action map '{nameOrId}'") : null);
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
             int slash = actionNameOrId.IndexOf('/');
-            var found = slash >= 0 ? FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1))
-                : maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(a => a is not null);
+            var found = slash >= 0 ? FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1)) : maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(a => a is not null);
             return found ?? (throwIfNotFound ? throw new ArgumentException($"Cannot find action '{actionNameOrId}'") : null);
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public static InputActionAsset FromJson(string json)
         {
@@ -195,15 +151,13 @@ namespace UnityEngine.InputSystem
             {
                 var map = new InputActionMap(text(mapJson, "name"));
                 asset.maps.Add(map);
-                foreach (var actionJson in list(mapJson, "actions"))
-                    map.AddAction(text(actionJson, "name"), Enum.TryParse(text(actionJson, "type"), true, out InputActionType type) ? type : InputActionType.Value);
+                foreach (var actionJson in list(mapJson, "actions")) map.actionList.Add(new InputAction(text(actionJson, "name")));
                 foreach (var binding in list(mapJson, "bindings"))
                 {
                     var action = map.FindAction(text(binding, "action") ?? "");
-                    if (action is null || flag(binding, "isComposite")) continue;
                     var key = InputControl.KeyOf(text(binding, "path"));
-                    if (key == KeyCode.None) continue;
-                    if (flag(binding, "isPartOfComposite")) action.parts.Add((key, (text(binding, "name") ?? "").ToLowerInvariant()));
+                    if (action is null || flag(binding, "isComposite") || key == KeyCode.None) continue;
+                    if (flag(binding, "isPartOfComposite")) action.parts.Add((key, text(binding, "name")?.ToLowerInvariant()));
                     else action.buttons.Add(key);
                 }
             }

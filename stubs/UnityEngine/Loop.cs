@@ -112,18 +112,10 @@ public static class EngineLoop
 sealed class MainThreadContext : SynchronizationContext
 {
     readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> queue = new();
-    Thread thread;
-    internal void Install() { thread = Thread.CurrentThread; SetSynchronizationContext(this); }
+    internal void Install() => SetSynchronizationContext(this);
     internal void Clear() => queue.Clear();
     public override SynchronizationContext CreateCopy() => this;
     public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
-    public override void Send(SendOrPostCallback d, object state)
-    {
-        if (Thread.CurrentThread == thread) { d(state); return; }
-        using var done = new ManualResetEventSlim();
-        Post(s => { try { d(s); } finally { done.Set(); } }, state);
-        done.Wait();
-    }
     internal void RunPending()
     {
         for (int count = queue.Count; count > 0 && queue.TryDequeue(out var work); count--)
@@ -136,19 +128,15 @@ public static class Time
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float time { get; private set; }
-    public static float unscaledTime { get; private set; }
     public static float timeScale { get; set; } = 1f;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => (float)(DateTime.UtcNow - Started).TotalSeconds;
-    static readonly DateTime Started = DateTime.UtcNow;
-    internal static void Advance(float delta) { unscaledDeltaTime = delta; deltaTime = delta * timeScale; time += deltaTime; unscaledTime += delta; frameCount++; }
-    internal static void Reset() { deltaTime = unscaledDeltaTime = time = unscaledTime = 0; timeScale = 1; frameCount = 0; }
+    internal static void Advance(float delta) { unscaledDeltaTime = delta; deltaTime = delta * timeScale; time += deltaTime; frameCount++; }
+    internal static void Reset() { deltaTime = unscaledDeltaTime = time = 0; timeScale = 1; frameCount = 0; }
 }
 
 public class YieldInstruction { }
 public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
-public sealed class WaitUntil : YieldInstruction { internal readonly Func<bool> predicate; public WaitUntil(Func<bool> predicate) => this.predicate = predicate; }
 
 public sealed class Coroutine : YieldInstruction
 {
@@ -180,7 +168,6 @@ public sealed class Coroutine : YieldInstruction
             bool ready = c.waitingFor switch
             {
                 WaitForSeconds => Time.time >= c.resumeTime,
-                WaitUntil until => until.predicate(),
                 Coroutine other => other.done,
                 AsyncOperation operation => operation.isDone,
                 _ => true,

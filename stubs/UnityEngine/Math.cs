@@ -82,7 +82,7 @@ public struct Quaternion
             float sinX = Mathf.Clamp(2 * (w * x - y * z), -1, 1), gimbal = MathF.Abs(sinX) > 0.99999f ? 1 : 0;
             float ey = gimbal > 0 ? MathF.Atan2(2 * (w * y - x * z), 1 - 2 * (y * y + z * z)) : MathF.Atan2(2 * (x * z + w * y), 1 - 2 * (x * x + y * y));
             float ez = gimbal > 0 ? 0 : MathF.Atan2(2 * (x * y + w * z), 1 - 2 * (x * x + z * z));
-            return new Vector3(Mathf.Repeat(MathF.Asin(sinX) * Mathf.Rad2Deg, 360), Mathf.Repeat(ey * Mathf.Rad2Deg, 360), Mathf.Repeat(ez * Mathf.Rad2Deg, 360));
+            return new Vector3(Mathf.Repeat((gimbal > 0 ? MathF.CopySign(MathF.PI / 2, sinX) : MathF.Asin(sinX)) * Mathf.Rad2Deg, 360), Mathf.Repeat(ey * Mathf.Rad2Deg, 360), Mathf.Repeat(ez * Mathf.Rad2Deg, 360));
         }
     }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         Action<AsyncOperation> completedHandlers;
         public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add { completedHandlers += value; value?.Invoke(this); } remove => completedHandlers -= value; }
     }
 }
@@ -22,8 +20,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool isLoaded => SceneManager.IsLoaded(name);
-        public bool IsValid() => name is not null;
     }
 
     public static class SceneManager
@@ -34,12 +30,9 @@ namespace UnityEngine.SceneManagement
         static List<GameObject> built;
 
         public static void RegisterScene(string name, Action build) => registered[name] = build;
-        internal static bool IsLoaded(string name) => loaded.Contains(name);
         internal static string SceneForNewObjects(GameObject go) { built?.Add(go); return building ?? active; }
         internal static void Reset() { loaded.Clear(); active = building = null; built = null; }
-        public static int sceneCount => loaded.Count;
         public static Scene GetActiveScene() => new Scene { name = active };
-        public static Scene GetSceneByName(string name) => loaded.Contains(name) ? new Scene { name = name } : default;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -60,8 +53,6 @@ namespace UnityEngine.SceneManagement
             foreach (var root in roots) EngineLoop.BeforeAwake?.Invoke(root);
             foreach (var root in roots) if (root) EngineLoop.Wake(root);
         }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); return new AsyncOperation(); }
 
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
