@@ -11,7 +11,6 @@ using Hellmets.Services.Models.GameApi;
 using Hellmets.UI.Screens;
 using Reflex.Attributes;
 using System;
-using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;

@@ -3,7 +3,6 @@ using Hellmets.Core.ECS.Entities;
 using Hellmets.Core.ECS.Types;
 using Hellmets.Game.Utils;
 using Hellmets.Services.Interfaces;
-using Hellmets.UI.Sounds;
 using Reflex.Attributes;
 using UnityEngine;
 using Logger = Hellmets.Core.Utils.Logger;

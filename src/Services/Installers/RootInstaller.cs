@@ -16,7 +16,7 @@ namespace Hellmets.Services.Installers
     {
         private static string GetIp()
         {
-            return "https://api.hellmets.example/";
+            return Environment.GetEnvironmentVariable("HELLMETS_API_URL") ?? "https://api.hellmets.example/";
         }
 
         /// <summary>
@@ -65,6 +65,7 @@ namespace Hellmets.Services.Installers
             // skinProvider
             builder
                 .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+            builder.RegisterType(typeof(Hellmets.Core.Networking.NetworkManager), new[] { typeof(Hellmets.Core.Networking.NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
 
             OfflineState offlineState = new OfflineState();
 
@@ -154,6 +155,7 @@ namespace Hellmets.Services.Installers
             // skinProvider
             builder
                 .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+            builder.RegisterType(typeof(Hellmets.Core.Networking.NetworkManager), new[] { typeof(Hellmets.Core.Networking.NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
 
             // apiClientFactory
             builder
