@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Animator parameters): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: Animator parameters.
 using System.Collections.Generic;
 using System.Text;
 
@@ -20,19 +20,15 @@ public class Animator : Behaviour
         return (int)~crc;
     }
     public void SetFloat(int id, float value) => _floats[id] = value;
-    public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
     public void SetFloat(int id, float value, float dampTime, float deltaTime) =>
         _floats[id] = dampTime > 0f ? GetFloat(id) + (value - GetFloat(id)) * System.Math.Min(1f, deltaTime / dampTime) : value;
     public float GetFloat(int id) => _floats.TryGetValue(id, out var value) ? value : 0f;
     public float GetFloat(string name) => GetFloat(StringToHash(name));
     public void SetBool(int id, bool value) => _bools[id] = value;
-    public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
     public bool GetBool(int id) => _bools.TryGetValue(id, out var value) && value;
     public bool GetBool(string name) => GetBool(StringToHash(name));
     public void SetTrigger(int id) => _triggers.Add(id);
     public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-    public void ResetTrigger(int id) => _triggers.Remove(id);
-    public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
     public bool GetTrigger(int id) => _triggers.Contains(id);
     public bool GetTrigger(string name) => GetTrigger(StringToHash(name));
 }

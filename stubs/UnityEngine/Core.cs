@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine objects, components, GameObject, Transform): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: Object, components, GameObject, Transform, Resources, prefab cloning.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,16 +10,15 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine;
 
-[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
+[Flags] public enum HideFlags { None = 0, DontSave = 52 }
 public enum FindObjectsSortMode { None, InstanceID }
 
 public class Object
 {
     static int nextInstanceId;
     readonly int instanceId = ++nextInstanceId;
-    string objectName = "";
     internal bool destroyed;
-    public virtual string name { get => objectName; set => objectName = value; }
+    public virtual string name { get; set; } = "";
     public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => instanceId;
     public override string ToString() => $"{name} ({GetType().FullName})";
@@ -30,18 +29,11 @@ public class Object
     public static bool operator !=(Object x, Object y) => !(x == y);
     public static void Destroy(Object obj) => Destroy(obj, 0f);
     public static void Destroy(Object obj, float t) { if (obj) EngineLoop.ScheduleDestroy(obj, t); }
-    public static void DestroyImmediate(Object obj) { if (obj) obj.DestroyNow(); }
     internal virtual void DestroyNow() => destroyed = true;
-    public static void DontDestroyOnLoad(Object target)
-    {
-        var go = target as GameObject ?? (target as Component)?.gameObject;
-        if (go) go.transform.root.gameObject.scene = null;
-    }
+    public static void DontDestroyOnLoad(Object target) { var go = target as GameObject ?? (target as Component)?.gameObject; if (go) go.transform.root.gameObject.scene = null; }
     public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, true, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, true, position, rotation);
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         => EngineLoop.gameObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().OrderBy(o => o.GetInstanceID()).ToArray();
     public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
@@ -54,7 +46,6 @@ public class Component : Object
     public GameObject gameObject => owner;
     public Transform transform => owner?.transform;
     public override string name { get => owner?.name; set { if (owner is not null) owner.name = value; } }
-    internal virtual bool IsEnabledSelf => true;
     public T GetComponent<T>() => owner.GetComponent<T>();
     public Component GetComponent(Type type) => owner.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
@@ -70,19 +61,11 @@ public class Component : Object
     }
 }
 
-public class Behaviour : Component
-{
-    internal bool enabledSelf = true;
-    public bool enabled { get => enabledSelf; set { if (enabledSelf == value) return; enabledSelf = value; if (value) EngineLoop.WakeComponent(this); else EngineLoop.Sleep(this); } }
-    public bool isActiveAndEnabled => enabledSelf && owner is not null && owner.activeInHierarchy;
-    internal override bool IsEnabledSelf => enabledSelf;
-}
+public class Behaviour : Component { }
 
 public class MonoBehaviour : Behaviour
 {
     public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.done = true; }
-    public void StopAllCoroutines() => Coroutine.StopAll(this);
 }
 
 public class ScriptableObject : Object
@@ -90,17 +73,10 @@ public class ScriptableObject : Object
     public static T CreateInstance<T>() where T : ScriptableObject
     {
         var created = (T)Activator.CreateInstance(typeof(T), true);
-        var messages = Messages.For(typeof(T));
-        EngineLoop.Call(created, messages.Awake);
-        EngineLoop.Call(created, messages.OnEnable);
+        EngineLoop.Call(created, Messages.For(typeof(T)).Awake);
+        EngineLoop.Call(created, Messages.For(typeof(T)).OnEnable);
         return created;
     }
-}
-
-public class TextAsset : Object
-{
-    public TextAsset(string text) => this.text = text;
-    public string text { get; }
 }
 
 public static class Resources
@@ -110,13 +86,9 @@ public static class Resources
     public static T Load<T>(string path) where T : Object
     {
         if (loaded.TryGetValue((path, typeof(T)), out var cached) && cached) return (T)cached;
-        string file(string extension) => Path.Combine(AppContext.BaseDirectory, "Resources", path + extension);
-        Object asset = null;
-        if (typeof(T) == typeof(InputActionAsset) && File.Exists(file(".inputactions"))) asset = InputActionAsset.FromJson(File.ReadAllText(file(".inputactions")));
-        else if (typeof(T).IsAssignableFrom(typeof(TextAsset)))
-            foreach (var extension in new[] { ".txt", ".json", ".bytes" })
-                if (File.Exists(file(extension))) { asset = new TextAsset(File.ReadAllText(file(extension))); break; }
-        if (asset is null) return null;
+        string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".inputactions");
+        if (typeof(T) != typeof(InputActionAsset) || !File.Exists(file)) return null;
+        Object asset = InputActionAsset.FromJson(File.ReadAllText(file));
         asset.name = Path.GetFileName(path);
         loaded[(path, typeof(T))] = asset;
         return (T)asset;
@@ -138,7 +110,6 @@ public sealed class GameObject : Object
         foreach (var type in components) AddComponent(type);
     }
     public Transform transform { get; }
-    public GameObject gameObject => this;
     public bool activeSelf => activeSelfValue;
     public bool activeInHierarchy => activeSelfValue && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
     public void SetActive(bool value)
@@ -195,8 +166,6 @@ public class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
     public Transform root => parentTransform is null ? this : parentTransform.root;
     public int childCount => children.Count;
@@ -230,13 +199,8 @@ public class Transform : Component, IEnumerable
         var local = Quaternion.Inverse(localRotation) * ((parentTransform is null ? point : parentTransform.InverseTransformPoint(point)) - localPosition);
         return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     public void Rotate(Vector3 axis, float angle) => localRotation *= Quaternion.AngleAxis(angle, axis);
-    public void Rotate(Vector3 eulers) => localRotation *= Quaternion.Euler(eulers);
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
 }
 
 sealed class Messages
@@ -325,7 +289,6 @@ static class Cloner
                 var value = Copy(field.GetValue(source), map, all, out bool copied);
                 if (copied) field.SetValue(target, value);
             }
-        if (source is Behaviour behaviour) ((Behaviour)target).enabledSelf = behaviour.enabledSelf;
     }
 
     static object Copy(object value, Dictionary<Object, Object> map, bool all, out bool copied)

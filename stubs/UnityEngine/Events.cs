@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Events: UnityEvent and UnityAction): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: UnityEngine.Events (UnityEvent, UnityAction).
 using System.Collections.Generic;
 
 namespace UnityEngine.Events;
@@ -11,7 +11,6 @@ public class UnityEvent
     readonly List<UnityAction> _listeners = new();
     public void AddListener(UnityAction call) => _listeners.Add(call);
     public void RemoveListener(UnityAction call) => _listeners.RemoveAll(listener => listener == call);
-    public void RemoveAllListeners() => _listeners.Clear();
     public void Invoke() { foreach (var listener in _listeners.ToArray()) listener(); }
 }
 
@@ -20,6 +19,5 @@ public class UnityEvent<T0>
     readonly List<UnityAction<T0>> _listeners = new();
     public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
     public void RemoveListener(UnityAction<T0> call) => _listeners.RemoveAll(listener => listener == call);
-    public void RemoveAllListeners() => _listeners.Clear();
     public void Invoke(T0 arg0) { foreach (var listener in _listeners.ToArray()) listener(arg0); }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine player loop, Time, coroutines, main-thread SynchronizationContext): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: player loop, Time, coroutines, main-thread SynchronizationContext.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -28,11 +28,7 @@ public static class EngineLoop
 
     internal static void Call(Object target, MethodInfo method)
     {
-        if (method is null) return;
-        try
-        {
-            if (method.Invoke(target, null) is IEnumerator routine && target is MonoBehaviour behaviour) behaviour.StartCoroutine(routine);
-        }
+        try { if (method?.Invoke(target, null) is IEnumerator routine && target is MonoBehaviour behaviour) behaviour.StartCoroutine(routine); }
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
     }
 
@@ -48,7 +44,7 @@ public static class EngineLoop
         if (deferDepth > 0 || component.destroyed || !component.owner.activeInHierarchy) return;
         var messages = Messages.For(component.GetType());
         if (!component.awoken) { component.awoken = true; Call(component, messages.Awake); }
-        if (!component.destroyed && component.IsEnabledSelf && !component.enableCalled && component.owner.activeInHierarchy) { component.enableCalled = true; Call(component, messages.OnEnable); }
+        if (!component.destroyed && !component.enableCalled && component.owner.activeInHierarchy) { component.enableCalled = true; Call(component, messages.OnEnable); }
     }
 
     internal static void Sleep(Component component)
@@ -84,24 +80,16 @@ public static class EngineLoop
         Input.EndFrame();
     }
 
-    public static void RunSeconds(float seconds, float deltaTime = 1f / 60f)
-    {
-        for (float elapsed = 0; elapsed < seconds - deltaTime * 0.001f; elapsed += deltaTime) RunFrame(deltaTime);
-    }
+    public static void RunSeconds(float seconds, float deltaTime = 1f / 60f) { for (float elapsed = 0; elapsed < seconds - deltaTime * 0.001f; elapsed += deltaTime) RunFrame(deltaTime); }
 
     public static void Reset()
     {
         Resetting?.Invoke();
         deferDepth = 0;
         foreach (var go in gameObjects.ToArray()) if (go.transform.parent is null) go.DestroyNow();
-        gameObjects.Clear();
-        looping.Clear();
-        pendingDestroys.Clear();
+        gameObjects.Clear(); looping.Clear(); pendingDestroys.Clear();
         Coroutine.StopAll(null);
-        SceneManager.Reset();
-        Input.Reset();
-        Time.Reset();
-        Resources.Clear();
+        SceneManager.Reset(); Input.Reset(); Time.Reset(); Resources.Clear();
         BeforeAwake = null;
         QuitRequested = false;
         context.Clear();
@@ -126,17 +114,14 @@ sealed class MainThreadContext : SynchronizationContext
 public static class Time
 {
     public static float deltaTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
     public static float time { get; private set; }
-    public static float timeScale { get; set; } = 1f;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
-    internal static void Advance(float delta) { unscaledDeltaTime = delta; deltaTime = delta * timeScale; time += deltaTime; frameCount++; }
-    internal static void Reset() { deltaTime = unscaledDeltaTime = time = 0; timeScale = 1; frameCount = 0; }
+    internal static void Advance(float delta) { deltaTime = delta; time += delta; frameCount++; }
+    internal static void Reset() { deltaTime = time = 0; frameCount = 0; }
 }
 
 public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
+public class AsyncOperation : YieldInstruction { }
 
 public sealed class Coroutine : YieldInstruction
 {
@@ -144,7 +129,6 @@ public sealed class Coroutine : YieldInstruction
     readonly Stack<IEnumerator> stack = new();
     MonoBehaviour owner;
     object waitingFor;
-    float resumeTime;
     int steppedFrame;
     internal bool done;
 
@@ -165,14 +149,7 @@ public sealed class Coroutine : YieldInstruction
         {
             if (c.done || c.steppedFrame == Time.frameCount) continue;
             if (!c.owner || !c.owner.gameObject.activeInHierarchy) { c.done = true; continue; }
-            bool ready = c.waitingFor switch
-            {
-                WaitForSeconds => Time.time >= c.resumeTime,
-                Coroutine other => other.done,
-                AsyncOperation operation => operation.isDone,
-                _ => true,
-            };
-            if (ready) c.Step();
+            if (c.waitingFor is not Coroutine other || other.done) c.Step();
         }
         running.RemoveAll(c => c.done);
     }
@@ -190,7 +167,6 @@ public sealed class Coroutine : YieldInstruction
             if (!moved) { stack.Pop(); continue; }
             if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
             waitingFor = top.Current;
-            if (waitingFor is WaitForSeconds wait) resumeTime = Time.time + wait.seconds;
             return;
         }
         done = true;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (meshes, renderers, materials, textures, lights, cameras, render settings): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: meshes, renderers, materials, textures, lights, cameras, render settings.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -14,7 +14,6 @@ public sealed class Mesh : Object
     public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
     public int[] triangles { get => Copy(_triangles); set => _triangles = Copy(value); }
     public Vector2[] uv { get => Copy(_uv); set => _uv = Copy(value); }
-    public int vertexCount => _vertices.Length;
     public void RecalculateNormals() { }
     public void RecalculateTangents() { }
     public void RecalculateBounds() { }
@@ -60,18 +59,12 @@ public class Renderer : Component
         set { sharedMaterial = value; _instanced = true; }
     }
     public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
-    public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-    {
-        properties.Clear();
-        if (_blocks.TryGetValue(materialIndex, out var stored)) properties.CopyFrom(stored);
-    }
+    public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { properties.Clear(); if (_blocks.TryGetValue(materialIndex, out var stored)) properties.CopyFrom(stored); }
     public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
     public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
     {
-        if (properties == null) { _blocks.Remove(materialIndex); return; }
-        var copy = new MaterialPropertyBlock();
-        copy.CopyFrom(properties);
-        _blocks[materialIndex] = copy;
+        if (properties == null) _blocks.Remove(materialIndex);
+        else (_blocks[materialIndex] = new MaterialPropertyBlock()).CopyFrom(properties);
     }
 }
 
@@ -86,7 +79,6 @@ public sealed class Shader : Object
 public class MaterialPropertyBlock
 {
     internal readonly Dictionary<int, object> values = new();
-    public bool isEmpty => values.Count == 0;
     public void Clear() => values.Clear();
     internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.values) values[pair.Key] = pair.Value; }
     public void SetColor(int nameID, Color value) => values[nameID] = value;
@@ -102,56 +94,34 @@ public class Material : Object
     readonly MaterialPropertyBlock _properties = new();
     readonly HashSet<int> _declared = new();
     static readonly int ColorId = Shader.PropertyToID("_Color");
-    public Shader shader { get; set; }
-    public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-    public Material(Material source) { shader = source.shader; name = source.name; _properties.CopyFrom(source._properties); _declared.UnionWith(source._declared); }
+    public Material(Material source) { name = source.name; _properties.CopyFrom(source._properties); _declared.UnionWith(source._declared); }
     public Material(string name, params string[] propertyNames) { this.name = name; foreach (var property in propertyNames) _declared.Add(Shader.PropertyToID(property)); }
     public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
     public bool HasProperty(int nameID) => _declared.Contains(nameID) || _properties.values.ContainsKey(nameID);
-    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
     public void SetColor(int nameID, Color value) => _properties.SetColor(nameID, value);
     public void SetFloat(int nameID, float value) => _properties.SetFloat(nameID, value);
-    public void SetTexture(int nameID, Texture value) => _properties.SetTexture(nameID, value);
     public Color GetColor(int nameID) => _properties.GetColor(nameID);
     public float GetFloat(int nameID) => _properties.GetFloat(nameID);
-    public Texture GetTexture(int nameID) => _properties.GetTexture(nameID);
 }
 
-public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+public enum TextureFormat { RGBA32 = 4 }
 public enum TextureWrapMode { Repeat, Clamp }
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum FilterMode { Bilinear }
 
 public class Texture : Object
 {
     public int width { get; protected set; }
     public int height { get; protected set; }
     public TextureWrapMode wrapMode { get; set; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    public FilterMode filterMode { get; set; }
 }
 
 public sealed class Texture2D : Texture
 {
     Color32[] _pixels;
-    public TextureFormat format { get; }
-    public int mipmapCount { get; }
-    public bool isDataSRGB { get; }
-    public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true, bool linear = false)
-    {
-        this.width = width; this.height = height; format = textureFormat; isDataSRGB = !linear;
-        mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))) : 1;
-        _pixels = new Color32[width * height];
-    }
-    public void SetPixels32(Color32[] colors)
-    {
-        if (colors.Length != _pixels.Length) throw new ArgumentException("Array size must be width*height");
-        _pixels = (Color32[])colors.Clone();
-    }
-    public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-    public Color GetPixel(int x, int y)
-    {
-        var p = _pixels[Wrap(y, height) * width + Wrap(x, width)];
-        return new Color(p.r / 255f, p.g / 255f, p.b / 255f, p.a / 255f);
-    }
+    public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true, bool linear = false) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
+    public void SetPixels32(Color32[] colors) => _pixels = colors.Length == _pixels.Length ? (Color32[])colors.Clone() : throw new ArgumentException("Array size must be width*height");
+    public Color GetPixel(int x, int y) { var p = _pixels[Wrap(y, height) * width + Wrap(x, width)]; return new Color(p.r / 255f, p.g / 255f, p.b / 255f, p.a / 255f); }
     int Wrap(int value, int size) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(value, 0, size - 1) : (value % size + size) % size;
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 }
@@ -159,12 +129,10 @@ public sealed class Texture2D : Texture
 public class Light : Behaviour
 {
     public float intensity { get; set; } = 1f;
-    public Color color { get; set; } = Color.white;
 }
 
 public class Camera : Behaviour
 {
-    public float fieldOfView { get; set; } = 60f;
     public static Camera main => FindFirstObjectByType<Camera>();
 }
 

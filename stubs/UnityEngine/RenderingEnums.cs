@@ -1,7 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering enums): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: UnityEngine.Rendering enums.
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
 public enum LightProbeUsage { Off, BlendProbes }
 public enum ReflectionProbeUsage { Off, BlendProbes }
-public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom = 4 }
+public enum AmbientMode { Skybox, Trilight }

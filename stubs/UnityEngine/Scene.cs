@@ -1,26 +1,11 @@
-// Stand-in for the Unity engine (UnityEngine.SceneManagement): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: UnityEngine.SceneManagement, plus the one-type namespaces UnityEngine.Audio and UnityEngine.Serialization.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace UnityEngine
-{
-    public class AsyncOperation : YieldInstruction
-    {
-        Action<AsyncOperation> completedHandlers;
-        public bool isDone => true;
-        public event Action<AsyncOperation> completed { add { completedHandlers += value; value?.Invoke(this); } remove => completedHandlers -= value; }
-    }
-}
-
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
 
     public static class SceneManager
     {
@@ -32,7 +17,6 @@ namespace UnityEngine.SceneManagement
         public static void RegisterScene(string name, Action build) => registered[name] = build;
         internal static string SceneForNewObjects(GameObject go) { built?.Add(go); return building ?? active; }
         internal static void Reset() { loaded.Clear(); active = building = null; built = null; }
-        public static Scene GetActiveScene() => new Scene { name = active };
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -62,4 +46,14 @@ namespace UnityEngine.SceneManagement
             return new AsyncOperation();
         }
     }
+}
+
+namespace UnityEngine.Audio
+{
+    public abstract class AudioResource : Object { }
+}
+
+namespace UnityEngine.Serialization
+{
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }

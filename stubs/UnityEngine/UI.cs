@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.UIElements, UI Toolkit): plain replacement so the game's scripts run outside the engine.
+// Stand-in for the Unity engine: UI Toolkit (UnityEngine.UIElements).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,6 @@ public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
 public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
 public enum WhiteSpace { Normal, NoWrap }
 public enum Position { Relative, Absolute }
-public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
 public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
 public enum TrickleDown { NoTrickleDown, TrickleDown }
 public enum LengthUnit { Pixel, Percent }
@@ -22,7 +21,6 @@ public struct Length
     public LengthUnit unit { get; set; }
     public Length(float value, LengthUnit unit = LengthUnit.Pixel) { this.value = value; this.unit = unit; }
     public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-    public static implicit operator Length(float value) => new Length(value);
 }
 
 public struct Angle
@@ -42,7 +40,6 @@ public struct StyleRotate
 {
     public Rotate value { get; set; }
     public StyleRotate(Rotate value) => this.value = value;
-    public static implicit operator StyleRotate(Rotate value) => new StyleRotate(value);
 }
 
 public struct StyleEnum<T> where T : struct, IConvertible
@@ -61,14 +58,6 @@ public struct StyleLength
     public Length value { get; set; }
     public StyleLength(Length value) => this.value = value;
     public static implicit operator StyleLength(Length value) => new StyleLength(value);
-    public static implicit operator StyleLength(float value) => new StyleLength(value);
-}
-
-public struct StyleFloat
-{
-    public float value { get; set; }
-    public StyleFloat(float value) => this.value = value;
-    public static implicit operator StyleFloat(float value) => new StyleFloat(value);
 }
 
 public struct StyleColor
@@ -86,16 +75,10 @@ public sealed class IStyle
     public StyleEnum<Justify> justifyContent { get; set; }
     public StyleEnum<WhiteSpace> whiteSpace { get; set; }
     public StyleEnum<Position> position { get; set; }
-    public StyleEnum<FlexDirection> flexDirection { get; set; }
     public StyleRotate rotate { get; set; }
-    public StyleLength width { get; set; }
-    public StyleLength height { get; set; }
     public StyleLength left { get; set; }
     public StyleLength top { get; set; }
-    public StyleLength fontSize { get; set; }
-    public StyleFloat opacity { get; set; } = 1f;
     public StyleColor backgroundColor { get; set; }
-    public StyleColor color { get; set; }
 }
 
 public sealed class IResolvedStyle
@@ -111,42 +94,24 @@ public delegate void EventCallback<in TEventType>(TEventType evt);
 
 public abstract class EventBase
 {
-    public VisualElement target { get; internal set; }
     public bool isPropagationStopped { get; private set; }
     public void StopPropagation() => isPropagationStopped = true;
 }
 
-public class NavigationMoveEvent : EventBase
-{
-    public enum Direction { None, Left, Up, Right, Down }
-    public Direction direction { get; }
-    public Vector2 move { get; }
-    public NavigationMoveEvent(Vector2 move)
-    {
-        this.move = move;
-        direction = Math.Abs(move.x) > Math.Abs(move.y) ? (move.x > 0 ? Direction.Right : Direction.Left) : move.y > 0 ? Direction.Up : move.y < 0 ? Direction.Down : Direction.None;
-    }
-}
-
+public class NavigationMoveEvent : EventBase { }
 public class NavigationSubmitEvent : EventBase { }
 public class NavigationCancelEvent : EventBase { }
 
 public abstract class Focusable
 {
-    readonly List<(Delegate callback, Action<EventBase> invoke, TrickleDown phase)> _callbacks = new();
+    readonly List<(Action<EventBase> invoke, TrickleDown phase)> _callbacks = new();
     public abstract FocusController focusController { get; }
     public bool focusable { get; set; }
     public virtual bool canGrabFocus => focusable;
     public void Focus() { if (canGrabFocus) focusController.focused = this; }
-    public void Blur() { if (focusController?.focusedElement == this) focusController.focused = null; }
     public void RegisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase
-    {
-        if (!_callbacks.Any(c => c.callback.Equals(callback) && c.phase == useTrickleDown))
-            _callbacks.Add((callback, e => { if (e is TEventType typed) callback(typed); }, useTrickleDown));
-    }
-    public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase =>
-        _callbacks.RemoveAll(c => c.callback.Equals(callback) && c.phase == useTrickleDown);
-    internal void Invoke(EventBase evt, TrickleDown phase) { foreach (var c in _callbacks.ToArray()) if (c.phase == phase) c.invoke(evt); }
+        => _callbacks.Add((e => { if (e is TEventType typed) callback(typed); }, useTrickleDown));
+    internal void Invoke(EventBase evt, TrickleDown phase) { foreach (var c in _callbacks.ToArray()) if (c.phase == phase && !evt.isPropagationStopped) c.invoke(evt); }
 }
 
 public sealed class FocusController
@@ -159,15 +124,13 @@ public sealed class FocusController
 
 public interface IPanel
 {
-    VisualElement visualTree { get; }
     FocusController focusController { get; }
 }
 
 sealed class Panel : IPanel
 {
-    public VisualElement visualTree { get; }
     public FocusController focusController { get; }
-    public Panel(VisualElement root) { visualTree = root; focusController = new FocusController(this); }
+    public Panel() => focusController = new FocusController(this);
 }
 
 public interface IVisualElementScheduler
@@ -177,10 +140,8 @@ public interface IVisualElementScheduler
 
 public interface IVisualElementScheduledItem
 {
-    bool isActive { get; }
     void Resume();
     void Pause();
-    IVisualElementScheduledItem StartingIn(long delayMs);
     IVisualElementScheduledItem Every(long intervalMs);
 }
 
@@ -191,13 +152,12 @@ sealed class ScheduledItem : IVisualElementScheduledItem
     static ScheduledItem() { EngineLoop.AfterLateUpdate += Update; EngineLoop.Resetting += s_items.Clear; }
     readonly VisualElement _element;
     readonly Action _action;
-    long _delayMs, _intervalMs;
+    long _intervalMs;
     double _nextMs;
     public ScheduledItem(VisualElement element, Action action) { _element = element; _action = action; Resume(); }
-    public bool isActive => s_items.Contains(this);
-    public void Resume() { if (!isActive) { _nextMs = s_nowMs + _delayMs; s_items.Add(this); } }
+    bool isActive => s_items.Contains(this);
+    public void Resume() { if (!isActive) { _nextMs = s_nowMs; s_items.Add(this); } }
     public void Pause() => s_items.Remove(this);
-    public IVisualElementScheduledItem StartingIn(long delayMs) { _delayMs = delayMs; _nextMs = s_nowMs + delayMs; return this; }
     public IVisualElementScheduledItem Every(long intervalMs) { _intervalMs = intervalMs; return this; }
     static void Update(float deltaTime)
     {
@@ -234,27 +194,12 @@ public class VisualElement : Focusable, IVisualElementScheduler
     public IVisualElementScheduler schedule => this;
     IVisualElementScheduledItem IVisualElementScheduler.Execute(Action timerUpdateEvent) => new ScheduledItem(this, timerUpdateEvent);
     public bool enabledSelf { get; private set; } = true;
-    public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
     public void SetEnabled(bool value) => enabledSelf = value;
+    public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
     public bool visible { get => resolvedStyle.visibility == Visibility.Visible; set => style.visibility = value ? Visibility.Visible : Visibility.Hidden; }
     public override bool canGrabFocus => focusable && panel != null && enabledInHierarchy && resolvedStyle.display == DisplayStyle.Flex && visible;
 
-    public int childCount => contentContainer.children.Count;
-    public VisualElement this[int index] => contentContainer.children[index];
-    public IEnumerable<VisualElement> Children() => contentContainer.children.ToArray();
-    public void Add(VisualElement child) => Insert(childCount, child);
-    public void Insert(int index, VisualElement child)
-    {
-        var host = contentContainer;
-        child.RemoveFromHierarchy();
-        host.children.Insert(Math.Min(index, host.children.Count), child);
-        child.parent = host;
-    }
-    public void Remove(VisualElement element)
-    {
-        if (element?.parent != contentContainer) throw new ArgumentException("This VisualElement is not my child");
-        element.RemoveFromHierarchy();
-    }
+    public void Add(VisualElement child) { child.RemoveFromHierarchy(); contentContainer.children.Add(child); child.parent = contentContainer; }
     public void Clear() { foreach (var child in contentContainer.children.ToArray()) child.RemoveFromHierarchy(); }
     public void RemoveFromHierarchy() { parent?.children.Remove(this); parent = null; }
 
@@ -267,17 +212,13 @@ public class VisualElement : Focusable, IVisualElementScheduler
     public UQueryBuilder<T> Query<T>(string name = null, string className = null) where T : VisualElement =>
         new(SelfAndDescendants().OfType<T>().Where(e => (name == null || e.name == name) && (className == null || e.ClassListContains(className))).ToList());
     public T Q<T>(string name = null, string className = null) where T : VisualElement => Query<T>(name, className).First();
-
     public void SendEvent(EventBase e)
     {
-        e.target = this;
         var path = new List<VisualElement>();
-        for (var element = this; element != null; element = element.parent) path.Add(element);
-        for (int i = path.Count - 1; i >= 0 && !e.isPropagationStopped; i--) path[i].Invoke(e, TrickleDown.TrickleDown);
-        for (int i = 0; i < path.Count && !e.isPropagationStopped; i++) path[i].Invoke(e, TrickleDown.NoTrickleDown);
-        ExecuteDefaultAction(e);
+        for (var element = this; element != null; element = element.parent) path.Insert(0, element);
+        foreach (var element in path) element.Invoke(e, TrickleDown.TrickleDown);
+        for (int i = path.Count - 1; i >= 0; i--) path[i].Invoke(e, TrickleDown.NoTrickleDown);
     }
-    protected virtual void ExecuteDefaultAction(EventBase evt) { }
 }
 
 public class TextElement : VisualElement
@@ -285,17 +226,13 @@ public class TextElement : VisualElement
     public string text { get; set; } = "";
 }
 
-public class Label : TextElement
-{
-}
+public class Label : TextElement { }
 
 public class Button : TextElement
 {
     public event Action clicked;
-    public Button() : this(null) { }
     public Button(Action clickEvent) { focusable = true; clicked += clickEvent; }
     public void Click() { if (enabledInHierarchy) clicked?.Invoke(); }
-    protected override void ExecuteDefaultAction(EventBase evt) { if (evt is NavigationSubmitEvent) Click(); }
 }
 
 public class TextField : VisualElement
@@ -309,7 +246,6 @@ public class ScrollView : VisualElement
 {
     readonly VisualElement _content = new() { name = "unity-content-container" };
     public override VisualElement contentContainer => _content;
-    public ScrollView() : this(ScrollViewMode.Vertical) { }
     public ScrollView(ScrollViewMode scrollViewMode) { children.Add(_content); _content.parent = this; }
 }
 
@@ -320,7 +256,7 @@ public class UIDocument : MonoBehaviour
     {
         get
         {
-            if (_root == null) { _root = new VisualElement { name = name + "-container" }; _root.ownPanel = new Panel(_root); }
+            if (_root == null) { _root = new VisualElement { name = name + "-container" }; _root.ownPanel = new Panel(); }
             return _root;
         }
     }

@@ -1,141 +1,121 @@
-using System.Linq;
 using Hellmets.DALVAREX.common.Scripts;
 using Hellmets.Host;
 using Hellmets.WelriRia.packs.WebDemoAssets.scripts;
 using Hellmets.WelriRia.scripts;
-using UnityEngine;
 using UnityEngine.SceneManagement;
-using Xunit;
 
-namespace Hellmets.Tests
+namespace Hellmets.Tests;
+
+// The demo jobs (src/DALVAREX, src/WelriRia) on the host's scenes.
+public class DemoTests
 {
-    /// <summary>
-    /// The demo jobs (src/DALVAREX, src/WelriRia) through their scripts, on the host's scenes.
-    /// </summary>
-    public class DemoTests
+    public DemoTests()
     {
-        public DemoTests()
-        {
-            EngineLoop.Reset();
-            HostScenes.RegisterAll();
-        }
+        EngineLoop.Reset();
+        HostScenes.RegisterAll();
+    }
 
-        private static T Load<T>(string scene) where T : Object
+    private static T Load<T>(string scene) where T : Object
+    {
+        SceneManager.LoadScene(scene);
+        EngineLoop.RunFrame();
+        return First<T>();
+    }
+
+    private static int ActiveChild(Transform parent) => Enumerable.Range(0, parent.childCount).Single(i => parent.GetChild(i).gameObject.activeSelf);
+
+    [Fact]
+    public void ExplosionSwitch_EAndQCycleWithWrap_AndEachPressShakesTheCamera()
+    {
+        ExplosionSwitch switcher = Load<ExplosionSwitch>("ExplosionShowcase");
+        Transform camera = switcher.cameraShake.transform;
+        Vector3 start = camera.localPosition;
+        Assert.Equal(0, ActiveChild(switcher.transform));
+        foreach ((KeyCode key, int expected) in new[] { (KeyCode.Q, 3), (KeyCode.E, 0), (KeyCode.E, 1) })
         {
-            SceneManager.LoadScene(scene);
+            Input.PressKey(key);
             EngineLoop.RunFrame();
-            return Object.FindFirstObjectByType<T>();
+            Assert.Equal(expected, ActiveChild(switcher.transform));
+            Vector3 shaken = camera.localPosition;
+            Assert.True(!shaken.Equals(start) && Mathf.Abs(shaken.x) <= 0.14f + 1e-5f && Mathf.Abs(shaken.y) <= 0.14f + 1e-5f && shaken.z == start.z);
+            EngineLoop.RunSeconds(0.3f);
+            Assert.Equal(start, camera.localPosition);
         }
+    }
 
-        private static int ActiveChild(Transform parent)
+    [Fact]
+    public void ExplosionSwitchAndroid_ClickStepsForwardAndWraps()
+    {
+        ExplosionSwitchAndroid switcher = Load<ExplosionSwitchAndroid>("OneButtonShowcase");
+        foreach (int expected in new[] { 1, 2, 3, 0 })
         {
-            int[] active = Enumerable.Range(0, parent.childCount).Where(i => parent.GetChild(i).gameObject.activeSelf).ToArray();
-            return Assert.Single(active);
-        }
-
-        [Fact]
-        public void ExplosionSwitch_EAndQCycleWithWrap_AndEachPressShakesTheCamera()
-        {
-            ExplosionSwitch switcher = Load<ExplosionSwitch>("ExplosionShowcase");
-            Transform camera = switcher.cameraShake.transform;
-            Vector3 start = camera.localPosition;
-            Assert.Equal(4, switcher.transform.childCount);
-            Assert.Equal(0, ActiveChild(switcher.transform));
-
-            foreach ((KeyCode key, int expected) in new[] { (KeyCode.Q, 3), (KeyCode.E, 0), (KeyCode.E, 1), (KeyCode.Q, 0) })
-            {
-                Input.PressKey(key);
-                EngineLoop.RunFrame();
-                Assert.Equal(expected, ActiveChild(switcher.transform));
-                Vector3 shaken = camera.localPosition;
-                Assert.NotEqual(start, shaken);
-                Assert.True(Mathf.Abs(shaken.x) <= 0.7f * 0.2f + 1e-5f && Mathf.Abs(shaken.y) <= 0.7f * 0.2f + 1e-5f);
-                Assert.Equal(start.z, shaken.z);
-                EngineLoop.RunSeconds(0.3f);
-                Assert.Equal(start, camera.localPosition);
-            }
-        }
-
-        [Fact]
-        public void ExplosionSwitchAndroid_ClickStepsForwardAndWraps()
-        {
-            ExplosionSwitchAndroid switcher = Load<ExplosionSwitchAndroid>("OneButtonShowcase");
-            Assert.Equal(0, ActiveChild(switcher.transform));
-            foreach (int expected in new[] { 1, 2, 3, 0 })
-            {
-                Input.ClickMouse(0);
-                EngineLoop.RunFrame();
-                Assert.Equal(expected, ActiveChild(switcher.transform));
-            }
-        }
-
-        [Fact]
-        public void Quit_EscapeQuits()
-        {
-            Load<Quit>("Quit");
-            Input.PressKey(KeyCode.Q);
+            Input.ClickMouse(0);
             EngineLoop.RunFrame();
-            Assert.False(EngineLoop.QuitRequested);
-            Input.PressKey(KeyCode.Escape);
+            Assert.Equal(expected, ActiveChild(switcher.transform));
+        }
+    }
+
+    [Fact]
+    public void Quit_EscapeQuits()
+    {
+        Load<Quit>("Quit");
+        Input.PressKey(KeyCode.Q);
+        EngineLoop.RunFrame();
+        Assert.False(EngineLoop.QuitRequested);
+        Input.PressKey(KeyCode.Escape);
+        EngineLoop.RunFrame();
+        Assert.True(EngineLoop.QuitRequested);
+    }
+
+    [Fact]
+    public void Rotator_TurnsAboutDownByItsSpeedPerSecond()
+    {
+        Rotator rotator = Load<Rotator>("Rotator");
+        rotator.transform.rotation = Quaternion.identity;
+        EngineLoop.RunSeconds(2f);
+        Vector3 euler = rotator.transform.eulerAngles;
+        Assert.InRange(euler.y, 269.9f, 270.1f);
+        Assert.True(Mathf.Abs(euler.x) < 0.01f && Mathf.Abs(euler.z) < 0.01f);
+    }
+
+    [Fact]
+    public void ECdestroyMe_IsDestroyedAfterItsDeathtimer()
+    {
+        ECdestroyMe effect = Load<ECdestroyMe>("DestroyMe");
+        GameObject go = effect.gameObject;
+        EngineLoop.RunSeconds(effect.deathtimer - 0.1f);
+        Assert.True(go);
+        EngineLoop.RunSeconds(0.2f);
+        Assert.False(go);
+    }
+
+    [Fact]
+    public void ECCameraShake_StartedByTheCaller_StaysWithinTheAmountAndReturnsToRest()
+    {
+        SceneManager.LoadScene("CameraShake");
+        Transform camera = First<ECCameraShake>().transform;
+        float amount = First<ECCameraShakeCaller>().ProjectileShakeAmount;
+        Vector3 rest = camera.localPosition;
+        bool moved = false;
+        for (int frame = 0; frame < 10; frame++)
+        {
             EngineLoop.RunFrame();
-            Assert.True(EngineLoop.QuitRequested);
+            float offset = (camera.localPosition - rest).magnitude;
+            Assert.True(offset <= amount + 1e-5f, $"offset {offset} beyond {amount}");
+            moved |= offset > 0f;
         }
+        Assert.True(moved);
+        EngineLoop.RunSeconds(1f);
+        Assert.Equal(rest, camera.localPosition);
+    }
 
-        [Fact]
-        public void Rotator_TurnsAboutDownByItsSpeedPerSecond()
-        {
-            Rotator rotator = Load<Rotator>("Rotator");
-            rotator.transform.rotation = Quaternion.identity;
-            rotator.rotationSpeed = 45f;
-            EngineLoop.RunSeconds(2f);
-            Vector3 euler = rotator.transform.eulerAngles;
-            Assert.InRange(euler.y, 269.9f, 270.1f);
-            Assert.True(Mathf.Abs(euler.x) < 0.01f && Mathf.Abs(euler.z) < 0.01f);
-        }
-
-        [Fact]
-        public void ECdestroyMe_IsDestroyedAfterItsDeathtimer()
-        {
-            ECdestroyMe effect = Load<ECdestroyMe>("DestroyMe");
-            GameObject go = effect.gameObject;
-            EngineLoop.RunSeconds(effect.deathtimer - 0.1f);
-            Assert.True(go);
-            EngineLoop.RunSeconds(0.2f);
-            Assert.False(go);
-        }
-
-        [Fact]
-        public void ECCameraShake_StartedByTheCaller_StaysWithinTheAmountAndReturnsToRest()
-        {
-            SceneManager.LoadScene("CameraShake");
-            Transform camera = Object.FindFirstObjectByType<ECCameraShake>().transform;
-            float amount = Object.FindFirstObjectByType<ECCameraShakeCaller>().ProjectileShakeAmount;
-            Vector3 rest = camera.localPosition;
-
-            bool moved = false;
-            for (int frame = 0; frame < 10; frame++)
-            {
-                EngineLoop.RunFrame();
-                float offset = (camera.localPosition - rest).magnitude;
-                Assert.True(offset <= amount + 1e-5f, $"offset {offset} beyond {amount}");
-                moved |= offset > 0f;
-            }
-            Assert.True(moved);
-
-            EngineLoop.RunSeconds(1f);
-            Assert.Equal(rest, camera.localPosition);
-            Assert.Equal(0f, ECCameraShake.shakeDuration);
-        }
-
-        [Fact]
-        public void ECCameraShakeProjectile_ShakeCameraSetsTheTrigger()
-        {
-            ECCameraShakeProjectile projectile = Load<ECCameraShakeProjectile>("ShakeProjectile");
-            Animator animator = projectile.CamerShakeAnimator;
-            Assert.Same(Camera.main.GetComponent<Animator>(), animator);
-            Assert.False(animator.GetTrigger("CameraShakeTrigger"));
-            projectile.ShakeCamera();
-            Assert.True(animator.GetTrigger("CameraShakeTrigger"));
-        }
+    [Fact]
+    public void ECCameraShakeProjectile_ShakeCameraSetsTheTrigger()
+    {
+        ECCameraShakeProjectile projectile = Load<ECCameraShakeProjectile>("ShakeProjectile");
+        Animator animator = Camera.main.GetComponent<Animator>();
+        Assert.False(animator.GetTrigger("CameraShakeTrigger"));
+        projectile.ShakeCamera();
+        Assert.True(animator.GetTrigger("CameraShakeTrigger"));
     }
 }

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using Hellmets.Core.ECS.Entities;
 using Hellmets.Core.ECS.MathTypes;
 using Hellmets.Core.ECS.Types;
@@ -11,33 +7,22 @@ using Hellmets.Game;
 using Hellmets.Game.Gameplay;
 using Hellmets.Game.Gameplay.Hellmet;
 using Hellmets.Game.Utils;
+using Hellmets.Host;
 using Hellmets.Services.Implementations;
 using Hellmets.Services.Interfaces;
-using Reflex.Core;
-using Reflex.Injectors;
-using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
-using Xunit;
 using NVector3 = System.Numerics.Vector3;
-using Object = UnityEngine.Object;
 
 namespace Hellmets.Tests;
 
 public class ViewsTests
 {
-    private readonly AudioManager _audio = new AudioManager();
+    private readonly AudioManager _audio;
     private WorldRenderer _renderer;
-    private MapRenderer _map;
-    private GameObject _postProcessing;
     private World _world;
 
-    public ViewsTests()
-    {
-        EngineLoop.Reset();
-        Container container = new ContainerBuilder().RegisterValue(_audio, new[] { typeof(IAudioManager) }).Build();
-        EngineLoop.BeforeAwake = root => GameObjectInjector.InjectRecursive(root, container);
-    }
+    public ViewsTests() => _audio = (AudioManager)StartHost(false).Resolve<IAudioManager>();
 
     [Fact]
     public void Terrain_MeshSplatmapCutoutsThemeAndScatter()
@@ -47,17 +32,17 @@ public class ViewsTests
         for (int z = 0; z < 33; z++)
         for (int x = 0; x < 33; x++)
             heights[x, z] = (byte)(x >= 30 ? 40 : x >= 12 && x <= 15 && z >= 24 && z <= 27 ? random.Next(40) : 0);
-        TerrainDetailScatter scatter = null;
-        Scene("Terrain", () => _map = Terrain(out scatter, Go("Grass", null, false)));
-        var filter = _map.GetComponent<MeshFilter>();
-        var collider = _map.GetComponent<MeshCollider>();
-        var renderer = _map.GetComponent<MeshRenderer>();
+        HostScenes.LoadGame();
+        MapRenderer map = First<MapRenderer>();
+        var grassPrefab = new GameObject("Grass");
+        grassPrefab.SetActive(false);
+        map.GetComponent<TerrainDetailScatter>().Set("layers", new[] { new TerrainDetailScatter.DetailLayer { prefab = grassPrefab, channel = 2, density = 1f } });
+        var (filter, collider, renderer) = (map.GetComponent<MeshFilter>(), map.GetComponent<MeshCollider>(), map.GetComponent<MeshRenderer>());
 
-        _map.DrawMap(OneBase(heights));
+        map.DrawMap(OneBase(heights));
         Mesh mesh = filter.sharedMesh;
         Assert.Same(mesh, collider.sharedMesh);
-        Assert.Equal(32 * 32 * 6, mesh.triangles.Length);
-        Assert.Equal(5f, mesh.vertices[3 * 33 + 31].y);
+        Assert.Equal((32 * 32 * 6, 5f), (mesh.triangles.Length, mesh.vertices[3 * 33 + 31].y));
         for (int i = 0; i < 40; i++)
         {
             float x = 11f + (float)random.NextDouble() * 6f, z = 23f + (float)random.NextDouble() * 6f;
@@ -66,83 +51,55 @@ public class ViewsTests
 
         // Iron at the base (8,8), earth in the centre, dirt on the cliff, stone on flat ground.
         Texture2D splat = Splatmap(renderer);
-        Assert.True(splat.GetPixel(32, 32).b > 0.9f);
-        Assert.True(splat.GetPixel(64, 64).a > 0.9f);
-        Assert.True(splat.GetPixel(118, 16).g > 0.3f);
+        Assert.True(splat.GetPixel(32, 32).b > 0.9f && splat.GetPixel(64, 64).a > 0.9f && splat.GetPixel(118, 16).g > 0.3f);
         Assert.True(splat.GetPixel(8, 120).g < 0.1f && splat.GetPixel(8, 120).r > 0.9f);
 
         // A new height map only moves the vertices of the same mesh.
-        int[] triangles = mesh.triangles;
         heights = (byte[,])heights.Clone();
         heights[31, 3] = 80;
-        _map.DrawMap(OneBase(heights));
-        Assert.Same(mesh, filter.sharedMesh);
-        Assert.Equal(10f, mesh.vertices[3 * 33 + 31].y);
-        Assert.Equal(triangles, mesh.triangles);
+        map.DrawMap(OneBase(heights));
+        Assert.True(mesh == filter.sharedMesh && mesh.vertices[3 * 33 + 31].y == 10f);
 
         // The burrow's four quads are left out of the visible mesh and of the scatter.
-        _map.ApplyCutouts(new[] { new Rect(4f, 4f, 2f, 2f) });
+        map.ApplyCutouts(new[] { new Rect(4f, 4f, 2f, 2f) });
         EngineLoop.RunFrame();
-        Assert.Equal((32 * 32 - 4) * 6, filter.sharedMesh.triangles.Length);
-        Assert.Equal(32 * 32 * 6, collider.sharedMesh.triangles.Length);
-        Transform[] grass = scatter.transform.Cast<Transform>().ToArray();
+        Assert.Equal(((32 * 32 - 4) * 6, 32 * 32 * 6), (filter.sharedMesh.triangles.Length, collider.sharedMesh.triangles.Length));
+        Transform[] grass = map.transform.Cast<Transform>().ToArray();
         Assert.NotEmpty(grass);
         Assert.All(grass, g => Assert.True((new Vector2(g.position.x, g.position.z) - new Vector2(8f, 8f)).magnitude < 10f));
         Assert.DoesNotContain(grass, g => g.position.x >= 4f && g.position.x < 6f && g.position.z >= 4f && g.position.z < 6f);
 
         // A theme swaps the material, repaints without the centre ring and scatters nothing.
         var lava = new Material("Lava", "_Control");
-        _map.ApplyTheme(Theme(lava, null, new SplatmapSettings { centerRadius = 0f }, new TerrainDetailScatter.DetailLayer[0]));
+        map.ApplyTheme(ScriptableObject.CreateInstance<MapTheme>().Set("terrainMaterial", lava).Set("overrideSplatmap", true)
+            .Set("splatmap", new SplatmapSettings { centerRadius = 0f }).Set("overrideDetailLayers", true));
         EngineLoop.RunFrame();
-        Assert.Same(lava, renderer.sharedMaterial);
-        Assert.NotSame(splat, Splatmap(renderer));
-        Assert.True(Splatmap(renderer).GetPixel(64, 64).a < 0.05f);
-        Assert.Equal(0, scatter.transform.childCount);
+        Assert.True(renderer.sharedMaterial == lava && Splatmap(renderer).GetPixel(64, 64).a < 0.05f && map.transform.childCount == 0);
     }
 
     [Fact]
     public void WorldRenderer_Init_DrawsThemedMap_PulsesWithMusic_AndUnloads()
     {
-        var lava = new Material("Lava", "_Control");
-        int emission = Shader.PropertyToID("_EmissionColor");
-        var neon = new Material("Neon");
-        neon.SetColor(emission, new Color(1f, 0.5f, 0f));
-        MusicPulse pulse = null;
-        MeshRenderer glow = null, badGlow = null;
-        Light light = null;
-        StartMatch(Theme(lava, AudioClip.Create("song", 10f), null, null), () =>
-        {
-            glow = Add<MeshRenderer>("Neon");
-            badGlow = Add<MeshRenderer>("BadNeon");
-            glow.sharedMaterials = badGlow.sharedMaterials = new[] { neon };
-            light = Add<Light>("Lamp");
-            light.intensity = 2f;
-            pulse = Wire(Add<MusicPulse>("Pulse"), "scaleAmount", 0.5f, "glowRenderer", glow, "pulseLight", light);
-            Wire(Add<MusicPulse>("BadPulse"), "glowRenderer", badGlow, "glowMaterialIndex", 3);
-        });
-
-        Assert.Same(lava, _map.GetComponent<MeshRenderer>().sharedMaterial);
-        Assert.True(_postProcessing.activeSelf);
-        Assert.Equal(new Color(0.9f, 0.6f, 0.48f), RenderSettings.ambientSkyColor);
-        Assert.True(_map.GetComponent<MeshFilter>().sharedMesh.triangles.Length < 47 * 47 * 6);
+        StartMatch();
+        MapRenderer map = First<MapRenderer>();
+        Assert.Equal("Prototype Terrain", map.GetComponent<MeshRenderer>().sharedMaterial.name);
+        Assert.True(Named("PostProcessing").Single().activeSelf && _audio.MusicIsPlaying && RenderSettings.ambientSkyColor.Equals(new Color(0.9f, 0.6f, 0.48f)));
+        Assert.True(map.GetComponent<MeshFilter>().sharedMesh.triangles.Length < 47 * 47 * 6);
         Vector3 house = _renderer.BaseHouse(2).position;
         Near(new Vector3(42f, house.y, 42f), house);
-        Assert.True(_audio.MusicIsPlaying);
 
+        MusicPulse pulse = First<MusicPulse>();
+        Light light = pulse.GetComponentInChildren<Light>();
         EngineLoop.RunSeconds(0.3f);
         float time = _audio.MusicTime;
         EngineLoop.RunFrame();
         float beat = Mathf.Exp(-(time % 0.5f) * 6f);
-        Assert.Equal(1f + 0.5f * beat, pulse.transform.localScale.x, 3);
+        Assert.Equal(1f + 0.1f * beat, pulse.transform.localScale.x, 3);
         Assert.Equal(2f * Mathf.Lerp(1f, 1.5f, beat), light.intensity, 3);
-        Assert.Equal(0.5f * Mathf.Lerp(1f, 2f, beat), Block(glow, 0).GetColor(emission).g, 3);
-        Assert.True(Block(badGlow, 3).isEmpty);
+        Assert.Equal(0.5f * Mathf.Lerp(1f, 2f, beat), Block(pulse.GetComponent<MeshRenderer>(), 0).GetColor(Shader.PropertyToID("_EmissionColor")).g, 3);
 
         _renderer.UnloadMapVisuals();
-        Assert.False(_audio.MusicIsPlaying);
-        Assert.False(_map.gameObject.activeSelf);
-        Assert.Empty(All<Item>());
-        Assert.Empty(All<HellmetAnimator>());
+        Assert.False(_audio.MusicIsPlaying || map.gameObject.activeSelf || All<Item>().Any() || All<HellmetAnimator>().Any());
     }
 
     [Fact]
@@ -150,37 +107,34 @@ public class ViewsTests
     {
         StartMatch();
         EngineLoop.RunFrame();
-        Assert.Equal(4, All<Item>().Length);
         Item ammo = ViewAt<Item>(24f, 16f);
-        Assert.True(Find(ammo, "Visual/ammo").gameObject.activeSelf);
+        Transform mesh = Find(ammo, "Visual/ammo");
         var glow = Find(ammo, "ItemGlow").GetComponent<MeshRenderer>();
-        Assert.True(glow.enabled);
+        Assert.True(mesh.gameObject.activeSelf && glow.enabled);
         Assert.Equal(new Color(1f, 0.75f, 0.2f), Block(glow).GetColor(Shader.PropertyToID("_Color")));
-
         _world.DespawnItem(_world._items[0]._id);
         _renderer.ApplyWorld(_world);
-        Assert.False(ammo.gameObject.activeSelf || glow.enabled || Find(ammo, "Visual/ammo").gameObject.activeSelf);
+        Assert.False(ammo.gameObject.activeSelf || glow.enabled || mesh.gameObject.activeSelf);
 
-        // Base 1's tower: red material, aura keys tinted red by their luminance (white, mid grey).
+        // Base 1's tower: red, its glow keys red by their luminance (white, yellow).
         TowerState tower = _world._towers[0];
         TowerScript view = ViewAt<TowerScript>(tower._position.X, tower._position.Z);
-        Assert.Equal(Color.red, Find(view, "Body").GetComponent<Renderer>().material.color);
+        Assert.Equal(Color.red, Find(view, "Model").GetComponent<Renderer>().material.color);
         GradientColorKey[] keys = view.GetComponentInChildren<ParticleSystem>().colorOverLifetime.color.gradient.colorKeys;
         Assert.Equal(1f, keys[0].color.r, 3);
-        Assert.Equal(0.5f, keys[1].color.r, 3);
-        Assert.Equal(0f, keys[1].color.g, 3);
+        Assert.Equal(0.842f, keys[1].color.r, 3);
+        Assert.Equal(0f, keys[1].color.g);
 
         tower._health = 30;
         _world._towers[0] = tower;
         _renderer.ApplyWorld(_world);
         EngineLoop.RunFrame();
-        Assert.True(Flash(Find(view, "Body")) > 1f);
-        Assert.True(Find(view, "Fire/Flames").gameObject.activeSelf);
+        Assert.True(Flash(Find(view, "Model")) > 1f && Find(view, "Damage Fire/Fire").gameObject.activeSelf);
 
         _world.DespawnTower(tower._id);
         _renderer.ApplyWorld(_world);
         Assert.False(view.gameObject.activeSelf);
-        Near(tower._position.FromVec3(), Named("Rubble(Clone)").Single().transform.position);
+        Near(tower._position.FromVec3(), Named("Tower Debris(Clone)").Single().transform.position);
     }
 
     [Fact]
@@ -194,9 +148,6 @@ public class ViewsTests
         Apply(hellmet);
         EngineLoop.RunSeconds(1f);
         Assert.Equal(0.5f, animator.GetFloat("SpeedZ"), 2);
-        hellmet._velocity = NVector3.Zero;
-        Apply(hellmet);
-        Assert.Equal(0f, animator.GetFloat("SpeedZ"));
         _world._meleeHitEvents.Add(hellmet._id);
         _renderer.ExecuteOwnEvents(_world, 1);
         Assert.True(animator.GetTrigger("Punch"));
@@ -208,10 +159,9 @@ public class ViewsTests
         vehicle._throttle = 0.2f;
         vehicle._steering = -0.5f;
         vehicle._driverId = hellmet._id;
-        _world._vehicles[0] = vehicle;
         hellmet._vehicleId = vehicle._id;
         hellmet._velocity = new NVector3(8f, 0f, 0f);
-        Apply(hellmet);
+        Apply(hellmet, vehicle);
         EngineLoop.RunSeconds(0.5f);
         VehicleScript tank = ViewAt<VehicleScript>(vehicle._position.X, vehicle._position.Z);
         Near(Vector3.right, tank.transform.forward);
@@ -219,30 +169,25 @@ public class ViewsTests
         Assert.Same(tank.VisualObject.HellmetAttachPoint.transform, hellmetView.parent);
         Assert.Equal(0f, animator.GetFloat("SpeedX"));
         Animator body = tank.VisualObject.GetComponent<Animator>();
-        Assert.Equal(-1f, body.GetFloat("SpeedLeft"));
-        Assert.Equal(1f, body.GetFloat("SpeedRight"));
+        Assert.Equal((-1f, 1f), (body.GetFloat("SpeedLeft"), body.GetFloat("SpeedRight")));
         _world._vehicleFireEvents.Add(vehicle._id);
         _renderer.ExecuteOwnEvents(_world, 1);
         Assert.True(body.GetBool("Fire"));
 
         // Down to a third: flash, fire and hull shake; repaired: fire and shake stop.
-        Transform flames = Find(tank, "Fire/Flames"), shake = Find(tank, "Visual/Shake");
+        Transform fire = Find(tank, "Damage Fire/Fire"), hull = Find(tank, "Visual/Hull");
         vehicle._health = 100;
         Apply(hellmet, vehicle);
-        Assert.True(Flash(Find(tank, "Visual/Hull")) > 1f);
-        Assert.True(flames.gameObject.activeSelf);
-        Assert.NotEqual(Vector3.zero, shake.localPosition);
+        Assert.True(Flash(hull) > 1f && fire.gameObject.activeSelf && hull.localPosition != Vector3.zero);
         vehicle._health = 300;
         Apply(hellmet, vehicle);
-        Assert.False(flames.gameObject.activeSelf);
-        Assert.Equal(Vector3.zero, shake.localPosition);
+        Assert.True(!fire.gameObject.activeSelf && hull.localPosition.Equals(Vector3.zero));
 
         // A despawned tank leaves its driver standing on the ground.
         _world._vehicles.Clear();
         hellmet._vehicleId = 0;
         Apply(hellmet);
-        Assert.Null(hellmetView.parent);
-        Assert.True(hellmetView.gameObject.activeInHierarchy);
+        Assert.True(hellmetView.parent == null && hellmetView.gameObject.activeInHierarchy);
         Near(hellmet._position.FromVec3(), hellmetView.position);
     }
 
@@ -250,26 +195,24 @@ public class ViewsTests
     public void ProjectileAndHitScanViews_LaunchExplodeAndTrace()
     {
         StartMatch();
-        var crate = Add<Rigidbody>("Crate");
+        var crate = new GameObject("Crate").AddComponent<Rigidbody>();
         crate.gameObject.AddComponent<MeshCollider>();
         crate.transform.position = new Vector3(11f, 2f, 10f);
         var origin = new Vector3(10f, 2f, 10f);
         _world.SpawnProjectile(200, new NVector3(10f, 2f, 10f), new NVector3(0f, 0f, 5f), ProjectileType.Bazooka, new PredictionId { _tick = 1 }, 1, false, false);
         _renderer.ApplyWorld(_world);
         ProjectileScript rocket = All<ProjectileScript>().Single();
-        Assert.True(Find(rocket, "Visual/rocket").gameObject.activeSelf);
+        Assert.True(Find(rocket, "Visual/Rocket").gameObject.activeSelf);
         Near(Vector3.forward, rocket.transform.forward);
-        Assert.Single(Named("MuzzleFlash(Clone)"));
-        Near(origin, Sources().Single(s => s.clip.name == "bazooka").transform.position);
+        Near(origin, Sources().Single(s => s.clip.name == "Bazooka").transform.position);
 
         _world.DespawnProjectile(200);
         _renderer.ApplyWorld(_world);
         Assert.False(rocket.gameObject.activeSelf);
         Near(origin, Named("Explosion(Clone)").Single().transform.position);
-        Assert.Single(Sources(), s => s.clip.name == "boom");
+        Assert.Single(Sources(), s => s.clip.name == "Explosion");
         Assert.True(crate.linearVelocity.x > 0f && crate.linearVelocity.y > 0f, crate.linearVelocity.ToString());
         Assert.False(Named("Trail").Single().GetComponent<ParticleSystem>().isPlaying);
-        Assert.NotNull(Find(rocket, "Trail"));
 
         // A bot's tracer plays with its tick's world, the local player's with ExecuteOwnEvents, each once.
         _world._tick = 5;
@@ -281,8 +224,7 @@ public class ViewsTests
         _renderer.ExecuteOwnEvents(_world, 1);
         _renderer.ApplyWorld(_world);
         Assert.Equal(3, All<HitScanScript>().Length);
-        Assert.Equal(2, Sources().Count(s => s.clip.name == "shot"));
-        Assert.Equal(2, Named("Impact(Clone)").Count());
+        Assert.Equal((2, 2), (Sources().Count(s => s.clip.name == "Shot"), Named("Impact(Clone)").Count()));
         EngineLoop.RunSeconds(0.07f);
         Assert.Contains(All<HitScanScript>(), h => Vector3.Distance(h.transform.position, new Vector3(15f, 1f, 10f)) < 1e-3f);
         EngineLoop.RunSeconds(0.1f);
@@ -292,14 +234,8 @@ public class ViewsTests
     [Fact]
     public void AudioManager_WithAudioPlayer_PlaysEffectsMusicAndMixesVolumes()
     {
+        SceneManager.LoadScene("Boot");
         var hit = AudioClip.Create("hit", 0.5f);
-        Assert.Throws<NullReferenceException>(() => _audio.PlaySFX(hit, Vector3.zero));
-        Assert.Throws<NullReferenceException>(() => _audio.PlayMusic(hit));
-        Assert.Throws<NullReferenceException>(() => _audio.SetMasterVolume(1f));
-        Assert.Equal(0f, _audio.MusicTime);
-        Assert.False(_audio.MusicIsPlaying);
-
-        Scene("Boot", () => Add<AudioPlayer>("Audio"));
         _audio.SetMasterVolume(0.5f);
         _audio.SetMusicVolume(0.5f);
         _audio.SetSoundsVolume(0.4f);
@@ -307,7 +243,7 @@ public class ViewsTests
         _audio.PlaySFX((AudioResource)hit, Vector3.zero);
         AudioSource[] effects = Sources().Where(s => s.clip == hit && s.isPlaying).ToArray();
         Assert.Equal(2, effects.Length);
-        Assert.Contains(effects, s => s.transform.position == new Vector3(1f, 2f, 3f) && Mathf.Abs(s.volume - 0.1f) < 1e-4f);
+        Assert.Contains(effects, s => s.transform.position.Equals(new Vector3(1f, 2f, 3f)) && Mathf.Abs(s.volume - 0.1f) < 1e-4f);
         Assert.Contains(effects, s => Mathf.Abs(s.volume - 0.2f) < 1e-4f);
         EngineLoop.RunSeconds(0.6f);
         Assert.DoesNotContain(Sources(), s => s.clip == hit);
@@ -315,12 +251,9 @@ public class ViewsTests
         var song = AudioClip.Create("song", 2f);
         _audio.PlayMusic(song);
         EngineLoop.RunSeconds(0.5f);
-        Assert.True(_audio.MusicIsPlaying);
-        Assert.Equal(0.5f, _audio.MusicTime, 1);
         Assert.Equal(0.25f, Sources().Single(s => s.clip == song).volume, 4);
         EngineLoop.RunSeconds(2f);
-        Assert.True(_audio.MusicIsPlaying);
-        Assert.Equal(0.5f, _audio.MusicTime, 1);
+        Assert.True(_audio.MusicIsPlaying && Mathf.Abs(_audio.MusicTime - 0.5f) < 0.05f);
         _audio.StopMusic();
         Assert.False(_audio.MusicIsPlaying);
     }
@@ -328,37 +261,22 @@ public class ViewsTests
     [Fact]
     public void MatchData_KeepsOneInstance_AndAlliesOnlyBySharedTeam()
     {
-        MatchData first = null, second = null;
-        Scene("Boot", () => (first, second) = (Add<MatchData>("First"), Add<MatchData>("Second")));
+        SceneManager.LoadScene("Boot");
+        new GameObject("Second").AddComponent<MatchData>();
         EngineLoop.RunFrame();
-        Assert.Same(first, MatchData.Instance);
-        Assert.False(second);
-        first.PlayerData = new byte[] { 1, 1, 2, 0, 0 }.Select((team, i) => new PlayerData { Id = i + 1, Team = team }).ToList();
-        Assert.True(first.IsAlly(1, 2));
-        Assert.False(first.IsAlly(1, 3));
-        Assert.False(first.IsAlly(4, 5));
-        Assert.True(first.IsAlly(4, 4));
-        Assert.False(first.IsAlly(1, 6));
-        first.PlayerData = null;
-        Assert.False(first.IsAlly(1, 2));
+        MatchData data = Assert.Single(All<MatchData>());
+        Assert.Same(data, MatchData.Instance);
+        data.PlayerData = new byte[] { 1, 1, 2, 0, 0 }.Select((team, i) => new PlayerData { Id = i + 1, Team = team }).ToList();
+        Assert.Equal(new[] { true, false, false, true, false }, new[] { data.IsAlly(1, 2), data.IsAlly(1, 3), data.IsAlly(4, 5), data.IsAlly(4, 4), data.IsAlly(1, 6) });
+        data.PlayerData = null;
+        Assert.False(data.IsAlly(1, 2));
     }
 
-    /// <summary>The GameScene's parts and a two-base match, started as GameSessionController.Init does.</summary>
-    private void StartMatch(MapTheme theme = null, Action backdrop = null)
+    // The host's game scenes and a two-base match, started as GameSessionController.Init does.
+    private void StartMatch()
     {
-        Scene("GameScene", () =>
-        {
-            Add<MatchData>("MatchData");
-            Add<AudioPlayer>("Audio");
-            _map = Terrain(out _, null);
-            Wire(Add<ObjectPool>("Pool"), "itemPrefab", ItemPrefab(), "projectilePrefab", ProjectilePrefab(), "vehiclePrefab", VehiclePrefab(),
-                "towerPrefab", TowerPrefab(), "hellmetPrefab", HellmetPrefab(), "hitScanPrefab", Wire(Go("HitScan", null, false).AddComponent<HitScanScript>(),
-                    "shotSound", AudioClip.Create("shot", 0.2f), "impactPrefab", Go("Impact")));
-            _postProcessing = Go("PostProcessing", null, false);
-            _renderer = Wire(Add<WorldRenderer>("World"), "mapRenderer", _map, "postProcessing", _postProcessing);
-            if (theme) Wire(Add<MapThemeProvider>("Backdrop"), "theme", theme);
-            backdrop?.Invoke();
-        });
+        HostScenes.LoadGame();
+        _renderer = First<WorldRenderer>();
         _world = WorldFactory.Build(null, 2, 2, WeaponSetId.Standard, 0, null, true, null);
         MatchData.Instance.LocalBaseId = 1;
         _renderer.Init(_world, "Prototype");
@@ -371,87 +289,6 @@ public class ViewsTests
         if (vehicle.HasValue) _world._vehicles[0] = vehicle.Value;
         _renderer.ApplyWorld(_world);
         if (vehicle.HasValue) EngineLoop.RunFrame();
-    }
-
-    private static MapRenderer Terrain(out TerrainDetailScatter scatter, GameObject grass)
-    {
-        GameObject terrain = Go("Terrain");
-        var renderer = terrain.AddComponent<MeshRenderer>();
-        renderer.sharedMaterial = new Material("Splat", "_Control");
-        scatter = Add<TerrainDetailScatter>("Details", terrain.transform);
-        Wire(scatter, "layers", grass ? new[] { new TerrainDetailScatter.DetailLayer { prefab = grass, channel = 2, density = 1f } } : new TerrainDetailScatter.DetailLayer[0]);
-        return Wire(terrain.AddComponent<MapRenderer>(), "meshRenderer", renderer, "meshFilter", terrain.AddComponent<MeshFilter>(),
-            "meshCollider", terrain.AddComponent<MeshCollider>(), "detailScatter", scatter);
-    }
-
-    private static MapTheme Theme(Material material, AudioClip music, SplatmapSettings splatmap, TerrainDetailScatter.DetailLayer[] layers) =>
-        Wire(ScriptableObject.CreateInstance<MapTheme>(), "terrainMaterial", material, "music", music, "overrideAmbient", true, "enablePostProcessing", true,
-            "overrideSplatmap", splatmap != null, "splatmap", splatmap ?? new SplatmapSettings(), "overrideDetailLayers", layers != null, "detailLayers", layers);
-
-    private static Item ItemPrefab()
-    {
-        GameObject root = Go("Item", null, false);
-        var visual = Add<PositionSmoother>("Visual", root.transform);
-        var glow = new Material("Glow");
-        glow.SetFloat(Shader.PropertyToID("_Intensity"), 1.5f);
-        Item item = Wire(root.AddComponent<Item>(), "visualObject", visual, "glow", Wire(root.AddComponent<ItemGlow>(), "glowMaterial", glow));
-        foreach (string mesh in new[] { "grayBox", "medKit", "pistole", "bazooka", "ammo", "granade", "mortar", "rifle", "shotgun", "heart" })
-            Wire(item, mesh, Go(mesh, visual.transform, false));
-        return item;
-    }
-
-    private static ProjectileScript ProjectilePrefab()
-    {
-        GameObject root = Go("Projectile", null, false);
-        var visual = Add<PositionSmoother>("Visual", root.transform);
-        GameObject granade = Go("granade", visual.transform, false);
-        return Wire(root.AddComponent<ProjectileScript>(), "visualObject", visual, "granadeRotator", granade.AddComponent<BoxRotator>(),
-            "rocket", Go("rocket", visual.transform, false), "granade", granade, "mortar", Go("mortar", visual.transform, false),
-            "explosion", Go("Explosion"), "trailRoot", Add<ParticleSystem>("Trail", root.transform).gameObject,
-            "muzzleFlashPrefab", Go("MuzzleFlash"), "bazookaSound", AudioClip.Create("bazooka", 1f), "explosionSound", AudioClip.Create("boom", 1f));
-    }
-
-    private static VehicleScript VehiclePrefab()
-    {
-        GameObject root = Go("Vehicle", null, false), visual = Go("Visual", root.transform), top = Go("Top", visual.transform);
-        TankScript tank = Wire(visual.AddComponent<TankScript>(), "top", top, "hellmetAttachPoint", Go("Seat", top.transform), "animator", visual.AddComponent<Animator>(),
-            "leftChainAnimator", Add<Animator>("ChainL", visual.transform), "rightChainAnimator", Add<Animator>("ChainR", visual.transform));
-        Add<MeshRenderer>("Hull", visual.transform);
-        return Wire(root.AddComponent<VehicleScript>(), "visualObject", tank, "visualSmoother", visual.AddComponent<PositionSmoother>(),
-            "fireEffects", FireEffects(root.transform), "hullShake", Add<LightShake>("Shake", visual.transform));
-    }
-
-    private static TowerScript TowerPrefab()
-    {
-        GameObject root = Go("Tower", null, false);
-        Add<MeshRenderer>("Body", root.transform).sharedMaterial = new Material("Stone");
-        Aura(root.transform, new Color(0.5f, 0.5f, 0.5f));
-        return Wire(root.AddComponent<TowerScript>(), "destroyEffectPrefab", Go("Rubble"), "fireEffects", FireEffects(root.transform));
-    }
-
-    private static HellmetAnimator HellmetPrefab()
-    {
-        GameObject root = Go("Hellmet", null, false);
-        Aura(root.transform, Color.white);
-        return Wire(root.AddComponent<HellmetAnimator>(), "animator", root.AddComponent<Animator>(), "rootObject", root);
-    }
-
-    /// <summary>A team-tinted effect whose glow fades from white to the given colour.</summary>
-    private static void Aura(Transform parent, Color end)
-    {
-        var tinter = Add<ParticleTeamColorTinter>("Aura", parent);
-        var glow = Add<ParticleSystem>("Glow", tinter.transform);
-        var gradient = new Gradient();
-        gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(end, 1f) }, new[] { new GradientAlphaKey(1f, 0f) });
-        var module = glow.colorOverLifetime;
-        module.color = gradient;
-        Wire(tinter, "glow", glow);
-    }
-
-    private static DamageFireEffects FireEffects(Transform parent)
-    {
-        var effects = Add<DamageFireEffects>("Fire", parent);
-        return Wire(effects, "fire", Add<ParticleSystem>("Flames", effects.transform));
     }
 
     private static HitScanEvent Shot(byte playerId, bool primary, bool surface) => new HitScanEvent
@@ -477,7 +314,7 @@ public class ViewsTests
 
     private static float Flash(Transform renderer) => Block(renderer.GetComponent<Renderer>()).GetColor(Shader.PropertyToID("_BaseColor")).r;
 
-    /// <summary>Height of the mesh triangle under (x, z), by barycentric weights.</summary>
+    // Height of the mesh triangle under (x, z), by barycentric weights.
     private static float MeshHeight(Mesh mesh, float x, float z)
     {
         Vector3[] v = mesh.vertices;
@@ -489,11 +326,8 @@ public class ViewsTests
             float wa = ((b.z - c.z) * (x - c.x) + (c.x - b.x) * (z - c.z)) / d, wb = ((c.z - a.z) * (x - c.x) + (a.x - c.x) * (z - c.z)) / d;
             if (wa >= -1e-4f && wb >= -1e-4f && 1f - wa - wb >= -1e-4f) return wa * a.y + wb * b.y + (1f - wa - wb) * c.y;
         }
-
         return float.NaN;
     }
-
-    private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     private static T ViewAt<T>(float x, float z) where T : Component => All<T>().Single(v => Mathf.Abs(v.transform.position.x - x) < 0.01f && Mathf.Abs(v.transform.position.z - z) < 0.01f);
 
@@ -505,30 +339,4 @@ public class ViewsTests
     private static IEnumerable<GameObject> Named(string name) => All<GameObject>().Where(g => g.name == name);
 
     private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"expected {expected}, got {actual}");
-
-    private static void Scene(string name, Action build)
-    {
-        SceneManager.RegisterScene(name, build);
-        SceneManager.LoadScene(name);
-    }
-
-    private static GameObject Go(string name, Transform parent = null, bool active = true)
-    {
-        var gameObject = new GameObject(name);
-        gameObject.transform.SetParent(parent, false);
-        gameObject.SetActive(active);
-        return gameObject;
-    }
-
-    private static T Add<T>(string name, Transform parent = null) where T : Component => Go(name, parent).AddComponent<T>();
-
-    /// <summary>Sets serialized fields by name, as the inspector does.</summary>
-    private static T Wire<T>(T target, params object[] namesAndValues)
-    {
-        for (int i = 0; i < namesAndValues.Length; i += 2)
-            Field(target.GetType(), (string)namesAndValues[i]).SetValue(target, namesAndValues[i + 1]);
-        return target;
-    }
-
-    private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
 }

@@ -8,7 +8,15 @@ using Hellmets.Core.ECS.Types;
 using Hellmets.Core.Networking.Types.Types.SnapshotTemplates;
 
 namespace Hellmets.Core.ECS.Entities;
+
 public static class SimulationStep
+{
+    public static void Run(Simulation sim, IIdProvider ids, int localPlayerId, World world, Intent localIntent, Intent[] otherIntents) =>
+        world.Step(sim.TickRate, ids, localPlayerId, localIntent, otherIntents);
+}
+
+// The rules of one tick.
+public partial class World
 {
     const float HellmetSpeed = 6f, TankSpeed = 5f, TankTurnSpeed = 70f, TurretTurnSpeed = 120f, Gravity = 9.81f;
     const float PickupRange = 1.2f, EnterRange = 2.5f, TowerRange = 12f, BoxBuildSeconds = 15f, BoxOpenSeconds = 8f, RespawnSeconds = 5f;
@@ -19,116 +27,112 @@ public static class SimulationStep
     static readonly float[] s_splashRadius = { 3f, 2.5f, 3.5f }, s_lifetime = { 2.5f, 3f, 6f };
     static readonly int[] s_splashDamage = { 50, 60, 70 };
     static readonly Vector3 Up = Vector3.UnitY;
+    int _rate;
+    float Dt => 1f / _rate;
 
-    public static void Run(Simulation sim, IIdProvider ids, int localPlayerId, World world, Intent localIntent, Intent[] otherIntents)
+    internal void Step(int rate, IIdProvider ids, int localPlayerId, Intent localIntent, Intent[] otherIntents)
     {
-        world._spawnEvents.Clear(); world._despawnEvents.Clear();
-        world._hitScanEvents.Clear(); world._meleeHitEvents.Clear(); world._vehicleFireEvents.Clear();
-        int rate = sim.TickRate;
-        for (int i = 0; i < world._bases.Length; i++)
+        _rate = rate;
+        _spawnEvents.Clear(); _despawnEvents.Clear();
+        _hitScanEvents.Clear(); _meleeHitEvents.Clear(); _vehicleFireEvents.Clear();
+        for (int i = 0; i < _bases.Length; i++)
         {
-            if (world._bases[i]._isBot && i + 1 != localPlayerId) ApplyIntent(world, i, BotIntent(world, i), rate);
-            else if (i + 1 == localPlayerId) ApplyIntent(world, i, localIntent, rate);
-            else if (otherIntents != null && i < otherIntents.Length && otherIntents[i]._tick != -1) ApplyIntent(world, i, otherIntents[i], rate);
+            if (_bases[i]._isBot && i + 1 != localPlayerId) ApplyIntent(i, BotIntent(i));
+            else if (i + 1 == localPlayerId) ApplyIntent(i, localIntent);
+            else if (otherIntents != null && i < otherIntents.Length && otherIntents[i]._tick != -1) ApplyIntent(i, otherIntents[i]);
         }
-        for (int i = 0; i < world._vehicles.Count; i++)
-            if (world._vehicles[i]._driverId == 0) { var v = world._vehicles[i]; v._throttle = v._steering = 0; world._vehicles[i] = v; }
-        MoveProjectiles(world, rate);
-        MoveAndPickItems(world, rate);
-        BuildAndOpenBoxes(world, rate);
-        FireTowers(world, rate);
-        foreach (var h in world._hellmets) if (h._health <= 0) world._despawnEvents.Add(new HellmetDespawnEvent { EntityId = h._id });
-        foreach (var v in world._vehicles) if (v._health <= 0) world._despawnEvents.Add(new VehicleDespawnEvent { EntityId = v._id });
-        foreach (var t in world._towers) if (t._health <= 0) world._despawnEvents.Add(new TowerDespawnEvent { EntityId = t._id });
-        RespawnHellmets(world, rate);
-        ids.ProcessSpawnsAndDespawns(world);
+        for (int i = 0; i < _vehicles.Count; i++)
+            if (_vehicles[i]._driverId == 0) { var v = _vehicles[i]; v._throttle = v._steering = 0; _vehicles[i] = v; }
+        MoveProjectiles();
+        MoveAndPickItems();
+        BuildAndOpenBoxes();
+        FireTowers();
+        foreach (var h in _hellmets) if (h._health <= 0) _despawnEvents.Add(new HellmetDespawnEvent { EntityId = h._id });
+        foreach (var v in _vehicles) if (v._health <= 0) _despawnEvents.Add(new VehicleDespawnEvent { EntityId = v._id });
+        foreach (var t in _towers) if (t._health <= 0) _despawnEvents.Add(new TowerDespawnEvent { EntityId = t._id });
+        RespawnHellmets();
+        ids.ProcessSpawnsAndDespawns(this);
     }
 
-    static int Ticks(float seconds, int rate) => (int)(seconds * rate);
+    int Ticks(float seconds) => (int)(seconds * _rate);
     static float Yaw(Vector2 direction) => MathF.Atan2(direction.X, direction.Y) * 180f / MathF.PI;
     static Vector3 Direction(float yawDegrees) => new Vector3(MathF.Sin(yawDegrees * MathF.PI / 180f), 0f, MathF.Cos(yawDegrees * MathF.PI / 180f));
     static float DeltaAngle(float degrees) => ((degrees % 360f) + 540f) % 360f - 180f;
     static float FlatDistance(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.X, a.Z), new Vector2(b.X, b.Z));
-
-    static Vector3 KeepInside(World world, float x, float z)
-    {
-        x = Math.Clamp(x, 0.5f, world.MapSizeX - 1.5f); z = Math.Clamp(z, 0.5f, world.MapSizeZ - 1.5f);
-        return new Vector3(x, world.GetGroundHeight(x, z), z);
-    }
+    Vector3 KeepInside(float x, float z) => WorldFactory.GroundPoint(this, Math.Clamp(x, 0.5f, MapSizeX - 1.5f), Math.Clamp(z, 0.5f, MapSizeZ - 1.5f));
 
     // What the base attackerBase may damage: kind 1 hellmet (on foot), 2 vehicle (driven by an enemy; empty ones are neutral), 3 tower.
-    static IEnumerable<(int kind, int index, Vector3 centre, float radius)> Targets(World world, byte attackerBase)
+    IEnumerable<(int kind, int index, Vector3 centre, float radius)> Targets(byte attackerBase)
     {
         var driver = new HellmetState();
-        for (int i = 0; i < world._hellmets.Count; i++)
-            if (world._hellmets[i]._vehicleId == 0 && world._hellmets[i]._health > 0 && world.AreEnemies(attackerBase, world._hellmets[i]._playerId))
-                yield return (1, i, world._hellmets[i]._position + Up * 0.9f, 0.6f);
-        for (int i = 0; i < world._vehicles.Count; i++)
-            if (world.GetHellmetById(world._vehicles[i]._driverId, ref driver) >= 0 && world._vehicles[i]._driverId != 0 && world.AreEnemies(attackerBase, driver._playerId))
-                yield return (2, i, world._vehicles[i]._position + Up, 1.8f);
-        for (int i = 0; i < world._towers.Count; i++)
-            if (world.AreEnemies(attackerBase, world._towers[i]._ownerId)) yield return (3, i, world._towers[i]._position + Up * 1.5f, 1.2f);
+        for (int i = 0; i < _hellmets.Count; i++)
+            if (_hellmets[i]._vehicleId == 0 && _hellmets[i]._health > 0 && AreEnemies(attackerBase, _hellmets[i]._playerId))
+                yield return (1, i, _hellmets[i]._position + Up * 0.9f, 0.6f);
+        for (int i = 0; i < _vehicles.Count; i++)
+            if (GetHellmetById(_vehicles[i]._driverId, ref driver) >= 0 && _vehicles[i]._driverId != 0 && AreEnemies(attackerBase, driver._playerId))
+                yield return (2, i, _vehicles[i]._position + Up, 1.8f);
+        for (int i = 0; i < _towers.Count; i++)
+            if (AreEnemies(attackerBase, _towers[i]._ownerId)) yield return (3, i, _towers[i]._position + Up * 1.5f, 1.2f);
     }
 
-    static void ApplyIntent(World world, int baseIndex, Intent intent, int rate)
+    void ApplyIntent(int baseIndex, Intent intent)
     {
-        ref BaseState state = ref world._bases[baseIndex];
+        ref BaseState state = ref _bases[baseIndex];
         if (intent._setBoxOrder) state._boxOrderType = intent._boxOrder;
-        if (intent._switchHellmet) world.SelectNextHellmet(baseIndex);
+        if (intent._switchHellmet) SelectNextHellmet(baseIndex);
         var hellmet = new HellmetState();
-        int index = state._activeHellmetIndex < 0 ? -1 : world.GetHellmetById(state._hellmetIds[state._activeHellmetIndex], ref hellmet);
+        int index = state._activeHellmetIndex < 0 ? -1 : GetHellmetById(state._hellmetIds[state._activeHellmetIndex], ref hellmet);
         if (index < 0 || hellmet._health <= 0) return;
-        float dt = 1f / rate;
-        Vector2 move = intent._move.LengthSquared() > 1f ? Vector2.Normalize(intent._move) : intent._move;
-        if (intent._interact) EnterOrLeave(world, ref hellmet);
-        if (hellmet._vehicleId != 0) Drive(world, ref hellmet, move, intent, rate);
+        var move = intent._move.LengthSquared() > 1f ? Vector2.Normalize(intent._move) : intent._move;
+        if (intent._interact) EnterOrLeave(ref hellmet);
+        if (hellmet._vehicleId != 0) Drive(ref hellmet, move, intent);
         else
         {
             hellmet._velocity = new Vector3(move.X, 0f, move.Y) * HellmetSpeed;
-            hellmet._position = KeepInside(world, hellmet._position.X + hellmet._velocity.X * dt, hellmet._position.Z + hellmet._velocity.Z * dt);
-            Vector2 face = intent._aim != Vector2.Zero ? intent._aim : move;
+            hellmet._position = KeepInside(hellmet._position.X + hellmet._velocity.X * Dt, hellmet._position.Z + hellmet._velocity.Z * Dt);
+            var face = intent._aim != Vector2.Zero ? intent._aim : move;
             if (face != Vector2.Zero) hellmet._rotation = Yaw(face);
-            if (intent._fire && world._tick >= hellmet._reloadTick) Fire(world, ref hellmet, rate);
+            if (intent._fire && _tick >= hellmet._reloadTick) Fire(ref hellmet);
         }
-        world._hellmets[index] = hellmet;
+        _hellmets[index] = hellmet;
     }
 
-    static void EnterOrLeave(World world, ref HellmetState hellmet)
+    void EnterOrLeave(ref HellmetState hellmet)
     {
         var vehicle = new VehicleState();
         if (hellmet._vehicleId != 0)
         {
-            int index = world.GetVehicleById(hellmet._vehicleId, ref vehicle);
-            if (index >= 0) { vehicle._driverId = 0; vehicle._throttle = vehicle._steering = 0; world._vehicles[index] = vehicle; }
+            int index = GetVehicleById(hellmet._vehicleId, ref vehicle);
+            if (index >= 0) { vehicle._driverId = 0; vehicle._throttle = vehicle._steering = 0; _vehicles[index] = vehicle; }
             hellmet._vehicleId = 0;
-            hellmet._position = KeepInside(world, hellmet._position.X + 2.2f, hellmet._position.Z);
+            hellmet._position = KeepInside(hellmet._position.X + 2.2f, hellmet._position.Z);
             return;
         }
         int best = -1; float bestDistance = EnterRange;
-        for (int i = 0; i < world._vehicles.Count; i++)
+        for (int i = 0; i < _vehicles.Count; i++)
         {
-            float distance = FlatDistance(world._vehicles[i]._position, hellmet._position);
-            if (world._vehicles[i]._driverId == 0 && distance <= bestDistance) (best, bestDistance) = (i, distance);
+            float distance = FlatDistance(_vehicles[i]._position, hellmet._position);
+            if (_vehicles[i]._driverId == 0 && distance <= bestDistance) (best, bestDistance) = (i, distance);
         }
         if (best < 0) return;
-        vehicle = world._vehicles[best];
+        vehicle = _vehicles[best];
         vehicle._driverId = hellmet._id;
-        world._vehicles[best] = vehicle;
+        _vehicles[best] = vehicle;
         (hellmet._vehicleId, hellmet._position) = (vehicle._id, vehicle._position);
     }
 
     // _move.Y is the throttle, _move.X the steering; the turret turns toward _aim; fire shoots a shell.
-    static void Drive(World world, ref HellmetState hellmet, Vector2 move, Intent intent, int rate)
+    void Drive(ref HellmetState hellmet, Vector2 move, Intent intent)
     {
         var vehicle = new VehicleState();
-        int index = world.GetVehicleById(hellmet._vehicleId, ref vehicle);
+        int index = GetVehicleById(hellmet._vehicleId, ref vehicle);
         if (index < 0) { hellmet._vehicleId = 0; return; }
-        float dt = 1f / rate;
+        float dt = Dt;
         vehicle._throttle = Math.Clamp(move.Y, -1f, 1f);
         vehicle._steering = Math.Clamp(move.X, -1f, 1f);
         vehicle._rotationBottom = DeltaAngle(vehicle._rotationBottom + vehicle._steering * TankTurnSpeed * dt);
-        Vector3 velocity = Direction(vehicle._rotationBottom) * vehicle._throttle * TankSpeed;
-        vehicle._position = KeepInside(world, vehicle._position.X + velocity.X * dt, vehicle._position.Z + velocity.Z * dt);
+        var velocity = Direction(vehicle._rotationBottom) * vehicle._throttle * TankSpeed;
+        vehicle._position = KeepInside(vehicle._position.X + velocity.X * dt, vehicle._position.Z + velocity.Z * dt);
         if (intent._aim != Vector2.Zero)
         {
             float turret = vehicle._rotationTop.X, wanted = DeltaAngle(Yaw(intent._aim) - vehicle._rotationBottom);
@@ -136,127 +140,106 @@ public static class SimulationStep
             vehicle._rotationTop = new Vector2(DeltaAngle(turret + turn), 0f);
         }
         float fireYaw = vehicle._rotationBottom + vehicle._rotationTop.X;
-        if (intent._fire && world._tick >= vehicle._reloadTick)
+        if (intent._fire && _tick >= vehicle._reloadTick)
         {
-            vehicle._reloadTick = world._tick + Ticks(2f, rate);
-            Vector3 direction = Direction(fireYaw);
-            world._spawnEvents.Add(new ProjectileSpawnEvent
-            {
-                Position = vehicle._position + Up * 2f + direction * 2.5f, LinearVelocity = direction * 22f,
-                Type = ProjectileType.Bazooka, PlayerId = hellmet._playerId, OwnerIsSuper = hellmet._isSuper,
-            });
-            world._vehicleFireEvents.Add(vehicle._id);
+            vehicle._reloadTick = _tick + Ticks(2f);
+            var direction = Direction(fireYaw);
+            _spawnEvents.Add(new ProjectileSpawnEvent { Position = vehicle._position + Up * 2f + direction * 2.5f, LinearVelocity = direction * 22f, Type = ProjectileType.Bazooka, PlayerId = hellmet._playerId, OwnerIsSuper = hellmet._isSuper });
+            _vehicleFireEvents.Add(vehicle._id);
         }
-        world._vehicles[index] = vehicle;
+        _vehicles[index] = vehicle;
         (hellmet._position, hellmet._velocity, hellmet._rotation) = (vehicle._position, velocity, fireYaw);
     }
 
-    static void Fire(World world, ref HellmetState hellmet, int rate)
+    void Fire(ref HellmetState hellmet)
     {
         var weapon = hellmet._ammo > 0 ? hellmet._weaponType : WeaponType.Fists;
-        hellmet._reloadTick = world._tick + Ticks(s_cooldown[(int)weapon], rate);
+        hellmet._reloadTick = _tick + Ticks(s_cooldown[(int)weapon]);
         Vector3 origin = hellmet._position + Up * 1.2f, direction = Direction(hellmet._rotation);
-        float power = hellmet._isSuper ? 1.5f : 1f;
-        if (weapon == WeaponType.Fists) world._meleeHitEvents.Add(hellmet._id);
+        if (weapon == WeaponType.Fists) _meleeHitEvents.Add(hellmet._id);
         else if (hellmet._ammo-- > 0 && weapon >= WeaponType.Bazooka)
         {
             Vector3 velocity = weapon == WeaponType.Bazooka ? direction * 18f : weapon == WeaponType.Granade ? direction * 10f + Up * 5f : direction * 9f + Up * 12f;
             var type = weapon == WeaponType.Bazooka ? ProjectileType.Bazooka : weapon == WeaponType.Granade ? ProjectileType.Granade : ProjectileType.Mortar;
-            world._spawnEvents.Add(new ProjectileSpawnEvent { Position = origin + direction * 0.8f, LinearVelocity = velocity, Type = type, PlayerId = hellmet._playerId, OwnerIsSuper = hellmet._isSuper });
+            _spawnEvents.Add(new ProjectileSpawnEvent { Position = origin + direction * 0.8f, LinearVelocity = velocity, Type = type, PlayerId = hellmet._playerId, OwnerIsSuper = hellmet._isSuper });
             return;
         }
-        int rays = weapon == WeaponType.Shotgun ? 5 : 1;
-        for (int r = 0; r < rays; r++)
+        for (int r = 0; r < (weapon == WeaponType.Shotgun ? 5 : 1); r++)
         {
-            Vector3 ray = Direction(hellmet._rotation + (r + 1) / 2 * 8f * (r % 2 == 1 ? -1 : 1));
+            var ray = Direction(hellmet._rotation + (r + 1) / 2 * 8f * (r % 2 == 1 ? -1 : 1));
             float range = s_range[(int)weapon], hitDistance = float.MaxValue;
             (int kind, int index) hit = (0, -1);
-            foreach (var target in Targets(world, hellmet._playerId))
+            foreach (var target in Targets(hellmet._playerId))
             {
-                Vector2 offset = new Vector2(target.centre.X - origin.X, target.centre.Z - origin.Z);
+                var offset = new Vector2(target.centre.X - origin.X, target.centre.Z - origin.Z);
                 float along = weapon == WeaponType.Fists ? offset.Length() - target.radius : Vector2.Dot(offset, new Vector2(ray.X, ray.Z));
                 bool onRay = weapon == WeaponType.Fists || offset.LengthSquared() - along * along <= target.radius * target.radius;
                 if (onRay && along >= -target.radius && along <= range && along < hitDistance) (hit, hitDistance) = ((target.kind, target.index), Math.Max(along, 0f));
             }
-            if (hit.kind != 0) Damage(world, hit.kind, hit.index, (int)(s_damage[(int)weapon] * power), hellmet._playerId);
+            if (hit.kind != 0) Damage(hit.kind, hit.index, (int)(s_damage[(int)weapon] * (hellmet._isSuper ? 1.5f : 1f)), hellmet._playerId);
             if (weapon == WeaponType.Fists) return;
-            world._hitScanEvents.Add(new HitScanEvent
-            {
-                _origin = origin, _direction = ray, _length = hit.kind != 0 ? hitDistance : range, _isSurfaceHit = hit.kind > 1,
-                _playerId = hellmet._playerId, _isPrimary = r == 0, _weaponType = weapon,
-            });
+            _hitScanEvents.Add(new HitScanEvent { _origin = origin, _direction = ray, _length = hit.kind != 0 ? hitDistance : range, _isSurfaceHit = hit.kind > 1, _playerId = hellmet._playerId, _isPrimary = r == 0, _weaponType = weapon });
         }
     }
 
-    // A killed hellmet scores a kill for the attacker's base and a death for its own; a destroyed tower counts for the attacker.
-    static void Damage(World world, int kind, int index, int damage, byte attackerBase)
+    void Damage(int kind, int index, int damage, byte attackerBase)
     {
-        bool attackerIsBase = attackerBase >= 1 && attackerBase <= world._bases.Length;
         if (kind == 1)
         {
-            var target = world._hellmets[index];
+            var target = _hellmets[index];
             if (target._health <= 0) return;
             target._health -= damage;
-            world._hellmets[index] = target;
+            _hellmets[index] = target;
             if (target._health > 0) return;
-            if (attackerIsBase) world._bases[attackerBase - 1]._score++;
-            if (target._playerId >= 1 && target._playerId <= world._bases.Length) world._bases[target._playerId - 1]._deaths++;
+            if (attackerBase >= 1 && attackerBase <= _bases.Length) _bases[attackerBase - 1]._score++;
+            if (target._playerId >= 1 && target._playerId <= _bases.Length) _bases[target._playerId - 1]._deaths++;
         }
-        else if (kind == 2) { var vehicle = world._vehicles[index]; vehicle._health -= damage; world._vehicles[index] = vehicle; }
-        else
-        {
-            var tower = world._towers[index];
-            if (tower._health <= 0) return;
-            tower._health -= damage;
-            world._towers[index] = tower;
-            if (tower._health <= 0 && attackerIsBase) world._bases[attackerBase - 1]._towersDestroyed++;
-        }
+        else if (kind == 2) { var vehicle = _vehicles[index]; vehicle._health -= damage; _vehicles[index] = vehicle; }
+        else if (_towers[index]._health > 0) { var tower = _towers[index]; tower._health -= damage; _towers[index] = tower; }
     }
 
     // Granade and mortar fly with gravity, the rocket straight; they explode on the ground, on an enemy or after their lifetime.
-    static void MoveProjectiles(World world, int rate)
+    void MoveProjectiles()
     {
-        float dt = 1f / rate;
-        for (int i = 0; i < world._projectiles.Count; i++)
+        for (int i = 0; i < _projectiles.Count; i++)
         {
-            var projectile = world._projectiles[i];
+            var projectile = _projectiles[i];
             int type = (int)projectile._projectileType;
-            if (projectile._projectileType != ProjectileType.Bazooka) projectile._linearVelocity -= Up * Gravity * dt;
-            projectile._position += projectile._linearVelocity * dt;
-            world._projectiles[i] = projectile;
-            Vector3 p = projectile._position;
-            bool landed = p.X < 0 || p.Z < 0 || p.X > world.MapSizeX - 1 || p.Z > world.MapSizeZ - 1
-                || p.Y <= world.GetGroundHeight(p.X, p.Z) || world._tick - projectile._spawnTick >= Ticks(s_lifetime[type], rate);
-            var targets = new List<(int kind, int index, Vector3 centre, float radius)>(Targets(world, projectile._ownerBaseId));
+            if (projectile._projectileType != ProjectileType.Bazooka) projectile._linearVelocity -= Up * Gravity * Dt;
+            projectile._position += projectile._linearVelocity * Dt;
+            _projectiles[i] = projectile;
+            var p = projectile._position;
+            bool landed = p.X < 0 || p.Z < 0 || p.X > MapSizeX - 1 || p.Z > MapSizeZ - 1
+                || p.Y <= GetGroundHeight(p.X, p.Z) || _tick - projectile._spawnTick >= Ticks(s_lifetime[type]);
+            var targets = new List<(int kind, int index, Vector3 centre, float radius)>(Targets(projectile._ownerBaseId));
             if (!landed && !targets.Exists(t => Vector3.Distance(t.centre, p) < t.radius + 0.4f)) continue;
             float radius = s_splashRadius[type], damage = s_splashDamage[type] * (projectile._ownerIsSuper ? 1.5f : 1f);
             foreach (var target in targets)
             {
                 float distance = Math.Max(Vector3.Distance(target.centre, p) - target.radius, 0f);
-                if (distance < radius) Damage(world, target.kind, target.index, (int)(damage * (1f - 0.5f * distance / radius)), projectile._ownerBaseId);
+                if (distance < radius) Damage(target.kind, target.index, (int)(damage * (1f - 0.5f * distance / radius)), projectile._ownerBaseId);
             }
-            world._despawnEvents.Add(new ProjectileDespawnEvent { EntityId = projectile._id });
+            _despawnEvents.Add(new ProjectileDespawnEvent { EntityId = projectile._id });
         }
     }
 
     // Items fall until they rest; a hellmet on foot within reach picks them up.
-    static void MoveAndPickItems(World world, int rate)
+    void MoveAndPickItems()
     {
-        float dt = 1f / rate;
-        for (int i = 0; i < world._items.Count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
-            var item = world._items[i];
+            var item = _items[i];
             if (item._linearVelocity != Vector3.Zero)
             {
-                item._linearVelocity -= Up * Gravity * dt;
-                item._position += item._linearVelocity * dt;
-                float ground = world.GetGroundHeight(item._position.X, item._position.Z);
+                item._linearVelocity -= Up * Gravity * Dt;
+                item._position += item._linearVelocity * Dt;
+                float ground = GetGroundHeight(item._position.X, item._position.Z);
                 if (item._position.Y <= ground) (item._position.Y, item._linearVelocity) = (ground, Vector3.Zero);
-                world._items[i] = item;
+                _items[i] = item;
             }
-            int picker = world._hellmets.FindIndex(h => h._vehicleId == 0 && h._health > 0 && FlatDistance(h._position, item._position) <= PickupRange && MathF.Abs(h._position.Y - item._position.Y) < 2f);
+            int picker = _hellmets.FindIndex(h => h._vehicleId == 0 && h._health > 0 && FlatDistance(h._position, item._position) <= PickupRange && MathF.Abs(h._position.Y - item._position.Y) < 2f);
             if (picker < 0) continue;
-            var hellmet = world._hellmets[picker];
+            var hellmet = _hellmets[picker];
             if (item._itemType == ItemType.Ammo)
             {
                 if (hellmet._weaponType == WeaponType.Fists) hellmet._weaponType = WeaponType.Pistol;
@@ -265,74 +248,74 @@ public static class SimulationStep
             else if (item._itemType == ItemType.Health) hellmet._health = Math.Min(hellmet._maxHealth, hellmet._health + 50);
             else if (item._itemType == ItemType.BigHeart) (hellmet._isSuper, hellmet._maxHealth, hellmet._health) = (true, 200, 200);
             else (hellmet._weaponType, hellmet._ammo) = ((WeaponType)((int)item._itemType - 1), s_ammoPack[(int)item._itemType - 1]);
-            world._hellmets[picker] = hellmet;
-            world._despawnEvents.Add(new ItemDespawnEvent { EntityId = item._id });
+            _hellmets[picker] = hellmet;
+            _despawnEvents.Add(new ItemDespawnEvent { EntityId = item._id });
         }
     }
 
-    static void BuildAndOpenBoxes(World world, int rate)
+    void BuildAndOpenBoxes()
     {
-        for (int i = 0; i < world._bases.Length; i++)
+        for (int i = 0; i < _bases.Length; i++)
         {
-            ref BaseState state = ref world._bases[i];
+            ref BaseState state = ref _bases[i];
             byte id = state._id;
-            if (world.IsOut(i) || world._boxes.Exists(b => b._ownerId == id) || world._tick - state._lastBuildTick < Ticks(BoxBuildSeconds, rate)) continue;
-            state._lastBuildTick = world._tick;
-            world._spawnEvents.Add(new BoxSpawnEvent { Position = WorldFactory.GroundPoint(world, state._constructionSurface._x, state._constructionSurface._y) });
+            if (IsOut(i) || _boxes.Exists(b => b._ownerId == id) || _tick - state._lastBuildTick < Ticks(BoxBuildSeconds)) continue;
+            state._lastBuildTick = _tick;
+            _spawnEvents.Add(new BoxSpawnEvent { Position = WorldFactory.GroundPoint(this, state._constructionSurface._x, state._constructionSurface._y) });
         }
-        foreach (var box in world._boxes)
+        foreach (var box in _boxes)
         {
-            if (world._tick - box._spawnTick < Ticks(BoxOpenSeconds, rate)) continue;
-            world._despawnEvents.Add(new BoxDespawnEvent { EntityId = box._id });
-            world._spawnEvents.Add(new ItemSpawnEvent { Position = box._position + Up * 0.6f, LinearVelocity = Up * 2f, Type = world._weaponSet.GetReward(box._boxOrderType) });
+            if (_tick - box._spawnTick < Ticks(BoxOpenSeconds)) continue;
+            _despawnEvents.Add(new BoxDespawnEvent { EntityId = box._id });
+            _spawnEvents.Add(new ItemSpawnEvent { Position = box._position + Up * 0.6f, LinearVelocity = Up * 2f, Type = _weaponSet.GetReward(box._boxOrderType) });
         }
     }
 
     // A tower shoots a rocket at the nearest enemy hellmet (on foot or in a vehicle) in range.
-    static void FireTowers(World world, int rate)
+    void FireTowers()
     {
-        for (int i = 0; i < world._towers.Count; i++)
+        for (int i = 0; i < _towers.Count; i++)
         {
-            var tower = world._towers[i];
-            if (tower._health <= 0 || world._tick < tower._reloadTick) continue;
+            var tower = _towers[i];
+            if (tower._health <= 0 || _tick < tower._reloadTick) continue;
             Vector3? aim = null; float best = TowerRange;
-            foreach (var target in Targets(world, tower._ownerId))
+            foreach (var target in Targets(tower._ownerId))
                 if (target.kind < 3 && FlatDistance(target.centre, tower._position) <= best) (aim, best) = (target.centre, FlatDistance(target.centre, tower._position));
             if (aim == null) continue;
-            tower._reloadTick = world._tick + Ticks(1.5f, rate);
-            world._towers[i] = tower;
-            Vector3 origin = tower._position + Up * 3f;
-            world._spawnEvents.Add(new ProjectileSpawnEvent { Position = origin, LinearVelocity = Vector3.Normalize(aim.Value - origin) * 16f, Type = ProjectileType.Bazooka, PlayerId = null, FromTower = true });
+            tower._reloadTick = _tick + Ticks(1.5f);
+            _towers[i] = tower;
+            var origin = tower._position + Up * 3f;
+            _spawnEvents.Add(new ProjectileSpawnEvent { Position = origin, LinearVelocity = Vector3.Normalize(aim.Value - origin) * 16f, Type = ProjectileType.Bazooka, FromTower = true });
         }
     }
 
     // While its tower stands, a base gets a missing hellmet back after RespawnSeconds.
-    static void RespawnHellmets(World world, int rate)
+    void RespawnHellmets()
     {
-        for (int i = 0; i < world._bases.Length; i++)
+        for (int i = 0; i < _bases.Length; i++)
         {
-            ref BaseState state = ref world._bases[i];
+            ref BaseState state = ref _bases[i];
             byte id = state._id;
-            int alive = world._hellmets.FindAll(h => h._playerId == id && h._health > 0).Count;
-            if (!world.HasTower(i) || alive >= world._hellmetsPerBase) state._respawnTick = 0;
-            else if (state._respawnTick == 0) state._respawnTick = world._tick + Ticks(RespawnSeconds, rate);
-            else if (world._tick >= state._respawnTick)
+            int alive = _hellmets.FindAll(h => h._playerId == id && h._health > 0).Count;
+            if (!HasTower(i) || alive >= _hellmetsPerBase) state._respawnTick = 0;
+            else if (state._respawnTick == 0) state._respawnTick = _tick + Ticks(RespawnSeconds);
+            else if (_tick >= state._respawnTick)
             {
                 state._respawnTick = 0;
-                world._spawnEvents.Add(new HellmetSpawnEvent { PlayerId = id, Position = WorldFactory.HellmetSpawnPosition(world, i, alive) });
+                _spawnEvents.Add(new HellmetSpawnEvent { PlayerId = id, Position = WorldFactory.HellmetSpawnPosition(this, i, alive) });
             }
         }
     }
 
     // Bots chase the nearest enemy hellmet (else the nearest enemy target) and shoot when close.
-    static Intent BotIntent(World world, int baseIndex)
+    Intent BotIntent(int baseIndex)
     {
-        var state = world._bases[baseIndex];
-        var intent = new Intent { _tick = world._tick, _playerId = state._id };
+        var state = _bases[baseIndex];
+        var intent = new Intent { _tick = _tick, _playerId = state._id };
         var me = new HellmetState();
-        if (state._activeHellmetIndex < 0 || world.GetHellmetById(state._hellmetIds[state._activeHellmetIndex], ref me) < 0) return intent;
+        if (state._activeHellmetIndex < 0 || GetHellmetById(state._hellmetIds[state._activeHellmetIndex], ref me) < 0) return intent;
         (int kind, float distance, Vector3 centre) best = (4, float.MaxValue, default);
-        foreach (var target in Targets(world, state._id))
+        foreach (var target in Targets(state._id))
         {
             float distance = FlatDistance(target.centre, me._position);
             if (target.kind == 1 && best.kind != 1 || target.kind == 1 == (best.kind == 1) && distance < best.distance) best = (target.kind, distance, target.centre);
