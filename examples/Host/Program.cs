@@ -239,17 +239,16 @@ public static class HostScenes
     public static void LoadGame()
     {
         SceneManager.LoadScene("Boot");
-        SceneManager.LoadScene("GameScene", LoadSceneMode.Additive);
+        SceneManager.LoadScene("GameScene");
         SceneManager.LoadScene("Backdrop", LoadSceneMode.Additive);
     }
 
     static void Boot()
     {
-        Make("SteamManager").AddComponent<SteamManager>();
-        Make("MatchData").AddComponent<MatchData>();
-        Make("AudioPlayer").AddComponent<AudioPlayer>();
-        Screen<ConfirmationBoxController>("ConfirmationBox");
-        Screen<ProgressIndicatorController>("ProgressIndicator");
+        // Boot's objects live across the scenes that follow; the game scene is the active one.
+        foreach (Object bootObject in new Object[] { Make("SteamManager").AddComponent<SteamManager>(), Make("MatchData").AddComponent<MatchData>(),
+            Make("AudioPlayer").AddComponent<AudioPlayer>(), Screen<ConfirmationBoxController>("ConfirmationBox"), Screen<ProgressIndicatorController>("ProgressIndicator") })
+            Object.DontDestroyOnLoad(bootObject);
     }
 
     static void GameScene()

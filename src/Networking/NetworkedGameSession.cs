@@ -21,6 +21,9 @@ namespace Hellmets.Networking
         /// <summary>Connection key of a direct connect, when the server info has no join ticket.</summary>
         private const string DefaultJoinTicket = "hellmets";
 
+        /// <summary>How many ticks the client predicts ahead of the newest snapshot after falling behind.</summary>
+        private const int TickLead = 3;
+
         private readonly NetworkManager _networkManager;
         private readonly IConnectionInfoProvider _connectionInfoProvider;
         private readonly TickDriver _tickDriver;
@@ -179,11 +182,11 @@ namespace Hellmets.Networking
             _pendingSnapshot = snapshot;
 
             // A snapshot at or past the tick about to run means this client is behind: it continues
-            // from the server's world instead of predicting ticks the server already has.
+            // from the server's world a few ticks ahead of it, and the next PreTick steps up to there.
             if (_started && !_gameOver && snapshot.Tick >= _tickDriver.CurrentTick)
             {
                 ApplySnapshot(snapshot);
-                _tickDriver.CurrentTick = snapshot.Tick + 1;
+                _tickDriver.CurrentTick = snapshot.Tick + 1 + TickLead;
             }
         }
 

@@ -232,7 +232,7 @@ public class Button : TextElement
 {
     public event Action clicked;
     public Button(Action clickEvent) { focusable = true; clicked += clickEvent; }
-    public void Click() { if (enabledInHierarchy) clicked?.Invoke(); }
+    public void Click() { if (!enabledInHierarchy) return; try { clicked?.Invoke(); } catch (Exception e) { Debug.LogException(e); } } // the event system logs a handler's exception, as Unity does
 }
 
 public class TextField : VisualElement

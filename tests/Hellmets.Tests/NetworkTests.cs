@@ -151,7 +151,7 @@ public class NetworkTests
             Until(() => results.Count == 1, pump);
             Thread.Sleep(50);
             pump();
-            Assert.Equal((41, 40, 1, 40), (ticks.CurrentTick, states[40]._tick, Assert.Single(results).WinnerId, flushed._tick));
+            Assert.Equal((44, 40, 1, 40), (ticks.CurrentTick, states[40]._tick, Assert.Single(results).WinnerId, flushed._tick));
             Assert.Null(session.FlushFinalState());
         }
         finally
