@@ -44,9 +44,6 @@ namespace Reflex.Core
         public ContainerBuilder RegisterFactory<T>(Func<Container, T> factory, Lifetime lifetime, Resolution resolution)
             => Add(new Binding { Contracts = new[] { typeof(T) }, Factory = container => factory(container), Lifetime = lifetime, Resolution = resolution });
 
-        public ContainerBuilder RegisterValue(object value, Type[] contracts)
-            => Add(new Binding { Contracts = contracts, Instance = value, Created = true, Lifetime = Lifetime.Singleton });
-
         private ContainerBuilder Add(Binding binding) { _bindings.Add(binding); return this; }
 
         public Container Build()

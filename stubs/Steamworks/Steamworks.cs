@@ -87,9 +87,6 @@ public static class SteamUser
 
 public static class SteamFriends
 {
-    // Stand-in only: the last overlay request ("Friends", or "LobbyInvite <lobby id>"); null when none.
-    public static string LastOverlay;
-
     public static string GetPersonaName() => Environment.GetEnvironmentVariable("STEAM_PERSONA") is { Length: > 0 } name ? name : "Spieler";
     public static string GetFriendPersonaName(CSteamID steamIDFriend)
         => steamIDFriend == LocalUser ? GetPersonaName() : Names.GetValueOrDefault(steamIDFriend.m_SteamID, "[unknown]");
@@ -97,8 +94,8 @@ public static class SteamFriends
     public static bool SetRichPresence(string key, string value) { RichPresence[key] = value ?? string.Empty; return true; }
     // Stand-in only: the local user's rich presence value for the key, "" when unset.
     public static string GetRichPresence(string key) => RichPresence.GetValueOrDefault(key, string.Empty);
-    public static void ActivateGameOverlay(string dialog) => LastOverlay = dialog;
-    public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) => LastOverlay = "LobbyInvite " + steamIDLobby.m_SteamID;
+    public static void ActivateGameOverlay(string dialog) { }
+    public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) { }
 }
 
 public static class SteamMatchmaking
@@ -231,17 +228,13 @@ public static class SteamStandIn
     // Test hook: the lobby's owner writes lobby data (queues LobbyDataUpdate_t).
     public static void SetLobbyData(CSteamID lobby, string key, string value) => SetData(Lobbies[lobby.m_SteamID], lobby, key, value, false);
 
-    // Test hook: a member writes its own member data (queues LobbyDataUpdate_t).
-    public static void SetLobbyMemberData(CSteamID lobby, ulong steamId, string key, string value) => SetData(Lobbies[lobby.m_SteamID], new CSteamID(steamId), key, value, true);
-
     // Test hook: the local user accepts an invite to the lobby in Steam (queues GameLobbyJoinRequested_t).
     public static void RaiseJoinRequest(CSteamID lobby) => Queue.Enqueue((0, new GameLobbyJoinRequested_t { m_steamIDLobby = lobby, m_steamIDFriend = SteamMatchmaking.GetLobbyOwner(lobby) }));
 
-    // Test hook: forgets lobbies, names, rich presence, the last overlay, filters, queued results and registered callbacks.
+    // Test hook: forgets lobbies, names, rich presence, filters, queued results and registered callbacks.
     public static void Reset()
     {
         Lobbies.Clear(); Names.Clear(); RichPresence.Clear(); Queue.Clear(); CallResultTargets.Clear(); Listeners.Clear(); Filters.Clear(); LastList.Clear();
         CountFilter = 50;
-        SteamFriends.LastOverlay = null;
     }
 }
