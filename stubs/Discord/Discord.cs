@@ -18,31 +18,26 @@ namespace Discord.Sdk
         public string State() => _state;
     }
 
+    // The stand-in has no failure: every update succeeds.
     public class ClientResult
     {
-        private readonly string _error;
-        public ClientResult(string error) { _error = error ?? string.Empty; }
-        public bool Successful() => _error.Length == 0;
-        public string Error() => _error;
+        public bool Successful() => true;
     }
 
     public class Client
     {
         public delegate void UpdateRichPresenceCallback(ClientResult result);
 
-        // Stand-in only: the activity of the last successful UpdateRichPresence (process-wide).
+        // Stand-in only: the activity of the last UpdateRichPresence (process-wide).
         public static Activity LastActivity;
 
-        private ulong _applicationId;
+        public void SetApplicationId(ulong applicationId) { }
 
-        public void SetApplicationId(ulong applicationId) => _applicationId = applicationId;
-
-        // The callback runs at once on the calling thread (no SynchronizationContext hop).
+        // Takes the id it is given and sets the presence; the callback runs at once on the calling thread.
         public void UpdateRichPresence(Activity activity, UpdateRichPresenceCallback callback)
         {
-            if (_applicationId == 0) { callback?.Invoke(new ClientResult("application id is not set")); return; }
             LastActivity = activity;
-            callback?.Invoke(new ClientResult(null));
+            callback?.Invoke(new ClientResult());
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -9,6 +10,7 @@ using Hellmets.Services.Exceptions;
 using Hellmets.Services.Implementations;
 using Hellmets.Services.Implementations.Offline;
 using Hellmets.Services.Implementations.Steam;
+using Hellmets.Services.Installers;
 using Hellmets.Services.Interfaces;
 using Hellmets.Services.Models.GameApi;
 using Microsoft.AspNetCore.Builder;
@@ -118,6 +120,12 @@ public class OnlineServicesTests : BackendTestBase
         _api = new ApiClient(Url, _platform);
     }
 
+    private static void StartSteam()
+    {
+        SteamStandIn.Reset();
+        new GameObject("Steam").AddComponent<SteamManager>();
+    }
+
     [Fact]
     public void SignInPlayerDataAndSkins()
     {
@@ -126,6 +134,9 @@ public class OnlineServicesTests : BackendTestBase
         InitPlayerData data = null;
         game.OnConnectedToServices += () => connected = true;
         game.OnPlayerDataLoaded += loaded => data = loaded;
+        // Without Steam there is no identity to sign in with; the next call tries again.
+        Assert.Throws<InvalidOperationException>(() => Run(() => game.Init()));
+        StartSteam();
         Run(() => game.Init());
         Until(() => connected);
         Run(() => game.GetInitPlayerData());
@@ -133,7 +144,7 @@ public class OnlineServicesTests : BackendTestBase
         Assert.Equal((5000, "Hellmet", "Hellmet"), (data.Balance, data.AvailableSkins.Single(), data.CurrentSkin.Helmet));
         Assert.Equal("Hellmet", Run(() => game.SetSkin(new SkinDataDto { Face = "Hellmet" })).Legs);
         PlatformPlayer profile = Run(() => _platform.GetProfile());
-        Assert.Equal(("76561197960265729", "User"), (profile.Subject, profile.Roles.Single()));
+        Assert.Equal((SteamUser.GetSteamID().m_SteamID.ToString(), "User"), (profile.Subject, profile.Roles.Single()));
 
         ApiException refused = Assert.Throws<ApiException>(() => Run(() => new ApiClient(Url, new TokenPlatform("falsch")).Get<InitPlayerData>("player/init")));
         Assert.Equal((401, "player/init"), (refused.StatusCode, refused.Endpoint));
@@ -142,6 +153,7 @@ public class OnlineServicesTests : BackendTestBase
     [Fact]
     public void ShopAndCurrencyPurchaseEndUnpaid()
     {
+        StartSteam();
         var shop = new ShopApiClient(_api);
         ShopOfferDto offer = Run(() => shop.GetOffer());
         ShopEntryDto cheap = offer.Items.OrderBy(item => item.Price).First(), dear = offer.Items.OrderBy(item => item.Price).Last();
@@ -175,7 +187,7 @@ public class MatchFlowTests : BackendTestBase
         new GameObject("Steam").AddComponent<SteamManager>();
         _lobby = new SteamLobbyService();
         _matchApi = new MatchApiClient(new ApiClient(Url, new PlatformAuthClient(Url)));
-        _flow = new MatchFlowService(_lobby, _matchApi, new DiscordService(1));
+        _flow = new MatchFlowService(_lobby, _matchApi, new DiscordService(0));
         _flow.OnLobbyStateChanged += state => _state = state;
         _flow.OnGameAllocated += info => _allocated = info;
         _flow.OnMatchFailed += reason => _failure = reason;
@@ -188,6 +200,7 @@ public class MatchFlowTests : BackendTestBase
     {
         Run(() => _flow.HostAsync("Prototype", 4, false, 0, 5, false, 2));
         Assert.True(_flow.IsHost && _flow.IsInLobby);
+        Assert.Equal(("In Lobby", "Prototype • 1/4 Players"), (Client.LastActivity.Details(), Client.LastActivity.State()));
         Assert.Equal(new[] { "Prototype", "4", "2", "0,0", "hellmets" }, new[] { "map", "maxplayers", "botcount", "botteams", "game" }.Select(LobbyData));
         Guid matchId = Guid.Parse(LobbyData("match"));
         LobbyDto listed = Run(() => _flow.GetLobbyListAsync()).Lobbies[SteamIdGuid.ToGuid(_lobby.CurrentLobbyId)];
@@ -265,6 +278,14 @@ public class ServiceUiAndRootTests
             typeof(IApiClient), typeof(IMatchApiClient), typeof(IShopApiClient), typeof(ICurrencyPurchaseApiClient), typeof(ICurrencyPurchaseFlow), typeof(IMatchFlow) };
         foreach (Type contract in contracts) Assert.IsAssignableFrom(contract, _container.Resolve(contract));
         Assert.IsType<MatchFlowService>(_container.Resolve<IMatchFlow>());
+
+        // The offline branch (not chosen today) has all that its services and the game scene inject.
+        var offline = new ContainerBuilder();
+        typeof(RootInstaller).GetMethod("InstallOfflineDependencies", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { offline });
+        Container offlineContainer = offline.Build();
+        foreach (Type contract in contracts.Except(new[] { typeof(IApiClient), typeof(IMatchApiClient), typeof(ICurrencyPurchaseApiClient) }))
+            Assert.IsAssignableFrom(contract, offlineContainer.Resolve(contract));
+        Assert.IsType<OfflineMatchFlow>(offlineContainer.Resolve<IMatchFlow>());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Hellmets.Services.Interfaces;
@@ -12,11 +13,6 @@ namespace Hellmets.Services.Implementations
     /// </summary>
     public class PlatformAuthClient : IPlatformApiClient
     {
-        /// <summary>
-        /// Used when Steam is not running, so the game can still sign in during development.
-        /// </summary>
-        private const ulong DevSteamId = 76561197960265729UL;
-
         private readonly HttpClient _http;
         private Task<string> _token;
 
@@ -43,14 +39,16 @@ namespace Hellmets.Services.Implementations
             return JsonConvert.DeserializeObject<PlayerDto>(await ApiClient.Send(_http, HttpMethod.Get, "auth/profile", null, token).ConfigureAwait(false));
         }
 
+        /// <summary>
+        /// Signs in as the Steam user; without Steam it fails.
+        /// </summary>
         private async Task<string> SignIn()
         {
-            bool steam = SteamManager.Initialized;
-            var body = new
+            if (!SteamManager.Initialized)
             {
-                SteamId = steam ? SteamUser.GetSteamID().m_SteamID : DevSteamId,
-                Name = steam ? SteamFriends.GetPersonaName() : "Entwickler"
-            };
+                throw new InvalidOperationException("Anmeldung ist ohne Steam nicht moeglich.");
+            }
+            var body = new { SteamId = SteamUser.GetSteamID().m_SteamID, Name = SteamFriends.GetPersonaName() };
             string text = await ApiClient.Send(_http, HttpMethod.Post, "auth/steam", body, null).ConfigureAwait(false);
             return JsonConvert.DeserializeAnonymousType(text, new { Token = string.Empty }).Token;
         }

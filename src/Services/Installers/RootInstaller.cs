@@ -65,6 +65,7 @@ namespace Hellmets.Services.Installers
             // skinProvider
             builder
                 .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+            builder.RegisterType(typeof(Hellmets.Core.Networking.NetworkManager), new[] { typeof(Hellmets.Core.Networking.NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
 
             OfflineState offlineState = new OfflineState();
 
