@@ -194,7 +194,7 @@ public static class HostScenes
         return go;
     }
 
-    static GameObject MainCamera(float z) { GameObject camera = Make("Main Camera", null, new Vector3(0f, 2f, z)); camera.AddComponent<Camera>(); return camera; }
+    static GameObject MainCamera(float z, float y = 2f) { GameObject camera = Make("Main Camera", null, new Vector3(0f, y, z)); camera.AddComponent<Camera>(); return camera; }
 
     static GameObject Model(string name, Transform parent, bool active = true)
     {
@@ -214,10 +214,10 @@ public static class HostScenes
         return system;
     }
 
-    // A shaking camera and a switch over four explosions; Escape quits.
+    // A shaking camera (held at x = y = 0, as CameraShake sets x and y to the offset) and a switch over four explosions; Escape quits.
     static void Showcase<T>(Action<T, CameraShake> wire) where T : MonoBehaviour
     {
-        var shake = MainCamera(-10f).AddComponent<CameraShake>();
+        var shake = MainCamera(-10f, 0f).AddComponent<CameraShake>();
         GameObject explosions = Make("Explosions");
         wire(explosions.AddComponent<T>(), shake);
         for (int i = 1; i <= 4; i++) Particles("Explosion " + i, explosions.transform);

@@ -25,22 +25,23 @@ public class DemoTests
     private static int ActiveChild(Transform parent) => Enumerable.Range(0, parent.childCount).Single(i => parent.GetChild(i).gameObject.activeSelf);
 
     [Fact]
-    public void ExplosionSwitch_EAndQCycleWithWrap_AndEachPressShakesTheCamera()
+    public void ExplosionSwitch_EAndQCycleWithWrap_AndEachPressShakesTheCameraAroundItsRest()
     {
         ExplosionSwitch switcher = Load<ExplosionSwitch>("ExplosionShowcase");
         Transform camera = switcher.cameraShake.transform;
-        Vector3 start = camera.localPosition;
+        Assert.Equal(new Vector3(0f, 0f, -10f), camera.localPosition);
         Assert.Equal(0, ActiveChild(switcher.transform));
-        foreach ((KeyCode key, int expected) in new[] { (KeyCode.Q, 3), (KeyCode.E, 0), (KeyCode.E, 1) })
+        // The last two presses come within one shake: the second one must still end at rest.
+        foreach ((KeyCode key, int expected, float wait) in new[] { (KeyCode.Q, 3, 0.3f), (KeyCode.E, 0, 0.05f), (KeyCode.E, 1, 0.3f) })
         {
             Input.PressKey(key);
             EngineLoop.RunFrame();
             Assert.Equal(expected, ActiveChild(switcher.transform));
             Vector3 shaken = camera.localPosition;
-            Assert.True(!shaken.Equals(start) && Mathf.Abs(shaken.x) <= 0.14f + 1e-5f && Mathf.Abs(shaken.y) <= 0.14f + 1e-5f && shaken.z == start.z);
-            EngineLoop.RunSeconds(0.3f);
-            Assert.Equal(start, camera.localPosition);
+            Assert.True(!shaken.Equals(new Vector3(0f, 0f, -10f)) && Mathf.Abs(shaken.x) <= 0.14f + 1e-5f && Mathf.Abs(shaken.y) <= 0.14f + 1e-5f && shaken.z == -10f);
+            EngineLoop.RunSeconds(wait);
         }
+        Assert.Equal(new Vector3(0f, 0f, -10f), camera.localPosition);
     }
 
     [Fact]
