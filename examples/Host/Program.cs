@@ -140,7 +140,9 @@ public static class Program
     {
         if (transform == null) { foreach (Transform root in Object.FindObjectsByType<Transform>(FindObjectsSortMode.InstanceID).Where(t => !t.parent)) PrintObjects(root, 0); return; }
         var go = transform.gameObject;
-        var components = go.GetComponentsInChildren<Component>().Where(c => c.gameObject == go && !(c is Transform)).Select(c => c.GetType().Name);
+        // An Animator shows its walk parameters.
+        var components = go.GetComponentsInChildren<Component>().Where(c => c.gameObject == go && !(c is Transform))
+            .Select(c => c is Animator a ? $"Animator (SpeedX {a.GetFloat("SpeedX"):0.##}, SpeedZ {a.GetFloat("SpeedZ"):0.##})" : c.GetType().Name);
         Vector3 p = transform.position, r = transform.eulerAngles;
         Console.WriteLine($"{new string(' ', depth * 2)}{go.name} [{string.Join(", ", components)}] pos ({p.x:0.##}, {p.y:0.##}, {p.z:0.##}) rot ({r.x:0.#}, {r.y:0.#}, {r.z:0.#})");
         foreach (Transform child in transform) if (child.gameObject.activeInHierarchy) PrintObjects(child, depth + 1);
@@ -256,14 +258,16 @@ public static class HostScenes
         GameObject camera = MainCamera(-10f);
         var cameraManager = camera.AddComponent<CameraManager>();
         GameObject postProcessing = Make("PostProcessing", camera.transform);
+        Transform prefabs = Make("Prefabs", null, default, false).transform;
         GameObject terrain = Model("Terrain", null);
         var terrainRenderer = terrain.GetComponent<MeshRenderer>();
         terrainRenderer.sharedMaterial = new Material("Terrain", "_Control", "_Color");
+        // One detail layer: grass (a blank placeholder model) on earth.
+        var grass = new TerrainDetailScatter.DetailLayer { prefab = Model("Grass", prefabs), channel = 3 };
         var map = terrain.AddComponent<MapRenderer>().Set("meshFilter", terrain.GetComponent<MeshFilter>()).Set("meshRenderer", terrainRenderer)
-            .Set("meshCollider", terrain.AddComponent<MeshCollider>()).Set("detailScatter", terrain.AddComponent<TerrainDetailScatter>());
+            .Set("meshCollider", terrain.AddComponent<MeshCollider>()).Set("detailScatter", terrain.AddComponent<TerrainDetailScatter>().Set("layers", new[] { grass }));
         var world = Make("WorldRenderer").AddComponent<WorldRenderer>().Set("mapRenderer", map).Set("postProcessing", postProcessing);
         cameraManager.Set("cameraTransform", camera.transform).Set("worldRenderer", world);
-        Transform prefabs = Make("Prefabs", null, default, false).transform;
         Make("ObjectPool").AddComponent<ObjectPool>().Set("itemPrefab", ItemPrefab(prefabs)).Set("projectilePrefab", ProjectilePrefab(prefabs))
             .Set("vehiclePrefab", TankPrefab(prefabs)).Set("towerPrefab", TowerPrefab(prefabs))
             .Set("hellmetPrefab", HellmetPrefab(prefabs)).Set("hitScanPrefab", HitScanPrefab(prefabs));

@@ -126,7 +126,9 @@ namespace Hellmets.Game
 
             Sync(world._items, _items, s => s._id, pool.ItemPool,
                 (view, s) => view.Init(s, world), (view, s) => view.SetState(s));
-            Sync(world._projectiles, _projectiles, s => (s._id, s._predictionId), pool.ProjectilePool,
+            // A shot numbered per owner keeps its view when the server's spawn (with an id) replaces
+            // the predicted one (id 0): both share the prediction id.
+            Sync(world._projectiles, _projectiles, s => (s._predictionId._predictionId != 0 ? (byte)0 : s._id, s._predictionId), pool.ProjectilePool,
                 (view, s) => view.Init(s, world), (view, s) => view.SetState(s));
             Sync(world._vehicles, _vehicles, s => s._id, pool.VehiclePool,
                 (view, s) => view.Init(s, world), SetVehicleState);

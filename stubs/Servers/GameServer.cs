@@ -32,7 +32,7 @@ public sealed class GameServer : IDisposable
     readonly EventBasedNetListener _listener = new();
     readonly NetManager _server;
     readonly Dictionary<NetPeer, int> _playerIds = new();
-    readonly GameServerIdProvider _idProvider = new();
+    GameServerIdProvider _idProvider;
     readonly Stopwatch _clock = new();
     Simulation _simulation; World _world; Intent[] _intents; byte[,] _lastSentHeightMap; Thread _thread;
     volatile bool _running;
@@ -62,6 +62,7 @@ public sealed class GameServer : IDisposable
         Array.Fill(botFlags, true, _settings.HumanPlayers, _settings.BotCount);
         _world = WorldFactory.Build(_settings.MapName, players, 2, (WeaponSetId)_settings.WeaponSet, _settings.MatchDurationTicks > 0 ? _settings.MatchDurationTicks : _settings.MatchDurationMinutes * 60 * TickRate, _settings.Teams, true, botFlags);
         Array.Fill(_intents = new Intent[players], new Intent { _tick = -1 });
+        _idProvider = new GameServerIdProvider(_intents);
         _simulation = new Simulation(Log, true, TickRate);
         if (!_server.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, _settings.Port)) throw new InvalidOperationException($"Game server cannot listen on 127.0.0.1:{_settings.Port}");
         (Port, _running) = (_server.LocalPort, true);
@@ -181,11 +182,18 @@ public sealed class GameServer : IDisposable
     }
 }
 
-// Free ids for spawns, taken back on despawn (towers keep theirs).
+// Free ids for spawns, taken back on despawn (towers keep theirs). A player's shots carry the tick of the intent
+// that fired them and a number per owner (1, 2, ...), as the client's NetworkIdProvider tags its predicted ones.
 public sealed class GameServerIdProvider : IIdProvider
 {
+    readonly Intent[] _intents;
+    readonly byte[] _shotsPerOwner = new byte[256];
+
+    public GameServerIdProvider(Intent[] intents) => _intents = intents;
+
     public void ProcessSpawnsAndDespawns(World world)
     {
+        Array.Clear(_shotsPerOwner);
         foreach (SpawnEvent spawn in world._spawnEvents)
             switch (spawn)
             {
@@ -193,7 +201,7 @@ public sealed class GameServerIdProvider : IIdProvider
                 case VehicleSpawnEvent vehicle: world.SpawnVehicle(world.GetFreeId(), vehicle.Position, vehicle.Type); break;
                 case HellmetSpawnEvent hellmet: world.SpawnHellmet(world.GetFreeId(), hellmet.PlayerId, hellmet.Position, hellmet.IsSuperHellmet); break;
                 case ProjectileSpawnEvent projectile:
-                    world.SpawnProjectile(world.GetFreeId(), projectile.Position, projectile.LinearVelocity, projectile.Type, new PredictionId { _tick = world._tick, _ownerId = projectile.PlayerId },
+                    world.SpawnProjectile(world.GetFreeId(), projectile.Position, projectile.LinearVelocity, projectile.Type, Tag(world, projectile.PlayerId),
                         projectile.PlayerId ?? 0, projectile.OwnerIsSuper, projectile.FromTower);
                     break;
                 case BoxSpawnEvent box: world.SpawnBox(world.GetFreeId(), box.Position); break;
@@ -215,5 +223,13 @@ public sealed class GameServerIdProvider : IIdProvider
             world.ReturnFreeId(id);
         }
         world._despawnEvents.Clear();
+    }
+
+    // Bots (no intent here) and tower shots (no owner) take the world's tick.
+    PredictionId Tag(World world, byte? owner)
+    {
+        if (owner is not byte player) return new PredictionId { _tick = world._tick };
+        int intentTick = player >= 1 && player <= _intents.Length ? _intents[player - 1]._tick : -1;
+        return new PredictionId { _tick = intentTick >= 0 ? intentTick : world._tick, _ownerId = player, _predictionId = ++_shotsPerOwner[player] };
     }
 }

@@ -153,11 +153,14 @@ public class LocalMatchTests
         Assert.Matches("^Munition: (8|9|10)$", Texts(ingame, "ammo")[0]);
         Assert.Matches("^04:5[0-9]$", Texts(ingame, "time")[0]);
 
-        // B takes the next build order, Tab the next hellmet.
+        // B takes the next build order, Tab the next hellmet; the one left behind stands still.
         Keys(null, KeyCode.B, KeyCode.Tab);
         EngineLoop.RunSeconds(0.1f);
         Assert.Equal("Bauauftrag: Health (Health)", Texts(ingame, "build-order")[0]);
         Assert.Equal(new[] { false, true, false, false }, ingame.Query<VisualElement>(className: "hellmet-slot").ToList().Select(s => s.ClassListContains("hellmet-slot--active")));
+        byte leftBehind = WorldFactory.Build("Prototype", 2, 2, WeaponSetId.Standard, 19200, null, true, new bool[2])._bases[0]._hellmetIds[0];
+        Assert.True(First<WorldRenderer>().TryGetHellmetView(leftBehind, out Transform left));
+        Assert.Equal(0f, left.GetComponent<Animator>().GetFloat("SpeedZ"));
 
         // Escape opens the pause menu, focuses "Weiter" and locks the input (W and Space still held).
         Keys(null, KeyCode.Escape);

@@ -84,7 +84,7 @@ public class ViewsTests
         MapRenderer map = First<MapRenderer>();
         Assert.Equal("Prototype Terrain", map.GetComponent<MeshRenderer>().sharedMaterial.name);
         Assert.True(Named("PostProcessing").Single().activeSelf && _audio.MusicIsPlaying && RenderSettings.ambientSkyColor.Equals(new Color(0.9f, 0.6f, 0.48f)));
-        Assert.True(map.GetComponent<MeshFilter>().sharedMesh.triangles.Length < 47 * 47 * 6);
+        Assert.True(map.GetComponent<MeshFilter>().sharedMesh.triangles.Length < 47 * 47 * 6 && map.transform.childCount > 0, "cutouts, and the scene's props on the terrain");
         Vector3 house = _renderer.BaseHouse(2).position;
         Near(new Vector3(42f, house.y, 42f), house);
 
@@ -199,9 +199,16 @@ public class ViewsTests
         crate.gameObject.AddComponent<MeshCollider>();
         crate.transform.position = new Vector3(11f, 2f, 10f);
         var origin = new Vector3(10f, 2f, 10f);
-        _world.SpawnProjectile(200, new NVector3(10f, 2f, 10f), new NVector3(0f, 0f, 5f), ProjectileType.Bazooka, new PredictionId { _tick = 1 }, 1, false, false);
+        // The predicted shot (id 0) and the server's spawn of it (id 200) share the prediction id: one view, one launch.
+        var shot = new PredictionId { _tick = 1, _predictionId = 1, _ownerId = 1 };
+        _world.SpawnProjectile(0, new NVector3(10f, 2f, 10f), new NVector3(0f, 0f, 5f), ProjectileType.Bazooka, shot, 1, false, false);
         _renderer.ApplyWorld(_world);
         ProjectileScript rocket = All<ProjectileScript>().Single();
+        _world.DespawnProjectile(0);
+        _world.SpawnProjectile(200, new NVector3(10f, 2f, 10f), new NVector3(0f, 0f, 5f), ProjectileType.Bazooka, shot, 1, false, false);
+        _renderer.ApplyWorld(_world);
+        Assert.True(rocket == All<ProjectileScript>().Single() && rocket.gameObject.activeSelf);
+        Assert.Single(Named("Muzzle Flash(Clone)"));
         Assert.True(Find(rocket, "Visual/Rocket").gameObject.activeSelf);
         Near(Vector3.forward, rocket.transform.forward);
         Near(origin, Sources().Single(s => s.clip.name == "Bazooka").transform.position);

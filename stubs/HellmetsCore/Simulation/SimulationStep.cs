@@ -35,6 +35,8 @@ public partial class World
         _rate = rate;
         _spawnEvents.Clear(); _despawnEvents.Clear();
         _hitScanEvents.Clear(); _meleeHitEvents.Clear(); _vehicleFireEvents.Clear();
+        // A hellmet that gets no movement in this step stands still.
+        for (int i = 0; i < _hellmets.Count; i++) { var h = _hellmets[i]; h._velocity = Vector3.Zero; _hellmets[i] = h; }
         for (int i = 0; i < _bases.Length; i++)
         {
             if (_bases[i]._isBot && i + 1 != localPlayerId) ApplyIntent(i, BotIntent(i));
