@@ -32,9 +32,9 @@ public sealed class GameServer : IDisposable
     readonly EventBasedNetListener _listener = new();
     readonly NetManager _server;
     readonly Dictionary<NetPeer, int> _playerIds = new();
-    GameServerIdProvider _idProvider;
+    readonly GameServerIdProvider _idProvider = new();
     readonly Stopwatch _clock = new();
-    Simulation _simulation; World _world; Intent[] _intents; byte[,] _lastSentHeightMap; Thread _thread;
+    Simulation _simulation; World _world; Intent[] _intents; List<Intent>[] _pendingIntents; byte[,] _lastSentHeightMap; Thread _thread;
     volatile bool _running;
     bool _ticking, _matchOver; int _tick, _startTick;
 
@@ -48,6 +48,7 @@ public sealed class GameServer : IDisposable
         {
             if (!_playerIds.Remove(peer, out int playerId)) return;
             _intents[playerId - 1] = new Intent { _tick = -1 };
+            _pendingIntents[playerId - 1].Clear();
             Log($"Player {playerId} disconnected: {info.Reason}");
         };
         _listener.NetworkReceiveEvent += (peer, reader, channel, method) => OnMessage(peer, NetworkMessages.Deserialize(reader.GetRemainingBytes()));
@@ -62,7 +63,7 @@ public sealed class GameServer : IDisposable
         Array.Fill(botFlags, true, _settings.HumanPlayers, _settings.BotCount);
         _world = WorldFactory.Build(_settings.MapName, players, 2, (WeaponSetId)_settings.WeaponSet, _settings.MatchDurationTicks > 0 ? _settings.MatchDurationTicks : _settings.MatchDurationMinutes * 60 * TickRate, _settings.Teams, true, botFlags);
         Array.Fill(_intents = new Intent[players], new Intent { _tick = -1 });
-        _idProvider = new GameServerIdProvider(_intents);
+        _pendingIntents = Array.ConvertAll(_intents, _ => new List<Intent>());
         _simulation = new Simulation(Log, true, TickRate);
         if (!_server.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, _settings.Port)) throw new InvalidOperationException($"Game server cannot listen on 127.0.0.1:{_settings.Port}");
         (Port, _running) = (_server.LocalPort, true);
@@ -140,19 +141,32 @@ public sealed class GameServer : IDisposable
         }
         else if (message is IntentMessage intentMessage)
         {
-            Intent intent = intentMessage.Intent, previous = _intents[playerId - 1];
+            Intent intent = intentMessage.Intent;
             intent._playerId = (byte)playerId;
-            // One-shot presses wait for the next step, even when a newer intent arrives first.
-            intent._switchHellmet |= previous._switchHellmet;
-            intent._interact |= previous._interact;
-            if (previous._setBoxOrder && !intent._setBoxOrder) (intent._setBoxOrder, intent._boxOrder) = (true, previous._boxOrder);
-            _intents[playerId - 1] = intent;
+            _pendingIntents[playerId - 1].Add(intent);
         }
+    }
+
+    // Each client's intent is applied at the tick it was made for (a late one at the next step), so a shot
+    // has the tick here that the client predicted it at; the last intent holds until a newer one is due.
+    void TakeDueIntents()
+    {
+        for (int i = 0; i < _intents.Length; ++i)
+            for (List<Intent> pending = _pendingIntents[i]; pending.Count > 0 && pending[0]._tick <= _tick; pending.RemoveAt(0))
+            {
+                Intent intent = pending[0], previous = _intents[i];
+                // One-shot presses of intents taken in the same step are kept.
+                intent._switchHellmet |= previous._switchHellmet;
+                intent._interact |= previous._interact;
+                if (previous._setBoxOrder && !intent._setBoxOrder) (intent._setBoxOrder, intent._boxOrder) = (true, previous._boxOrder);
+                _intents[i] = intent;
+            }
     }
 
     void Step()
     {
         _world._tick = _tick;
+        TakeDueIntents();
         SimulationStep.Run(_simulation, _idProvider, 0, _world, default, _intents);
         for (int i = 0; i < _intents.Length; ++i) _intents[i]._switchHellmet = _intents[i]._interact = _intents[i]._setBoxOrder = false;
         bool over = _world.TryGetMatchResult(out byte winnerId, out EndGameReason reason);
@@ -182,14 +196,11 @@ public sealed class GameServer : IDisposable
     }
 }
 
-// Free ids for spawns, taken back on despawn (towers keep theirs). A player's shots carry the tick of the intent
-// that fired them and a number per owner (1, 2, ...), as the client's NetworkIdProvider tags its predicted ones.
+// Free ids for spawns, taken back on despawn (towers keep theirs). Shots are numbered per owner and tick
+// (1, 2, ...), as the client's NetworkIdProvider numbers its predicted ones, so the two can be matched.
 public sealed class GameServerIdProvider : IIdProvider
 {
-    readonly Intent[] _intents;
     readonly byte[] _shotsPerOwner = new byte[256];
-
-    public GameServerIdProvider(Intent[] intents) => _intents = intents;
 
     public void ProcessSpawnsAndDespawns(World world)
     {
@@ -201,7 +212,7 @@ public sealed class GameServerIdProvider : IIdProvider
                 case VehicleSpawnEvent vehicle: world.SpawnVehicle(world.GetFreeId(), vehicle.Position, vehicle.Type); break;
                 case HellmetSpawnEvent hellmet: world.SpawnHellmet(world.GetFreeId(), hellmet.PlayerId, hellmet.Position, hellmet.IsSuperHellmet); break;
                 case ProjectileSpawnEvent projectile:
-                    world.SpawnProjectile(world.GetFreeId(), projectile.Position, projectile.LinearVelocity, projectile.Type, Tag(world, projectile.PlayerId),
+                    world.SpawnProjectile(world.GetFreeId(), projectile.Position, projectile.LinearVelocity, projectile.Type, new PredictionId { _tick = world._tick, _ownerId = projectile.PlayerId, _predictionId = projectile.PlayerId is byte owner ? ++_shotsPerOwner[owner] : (byte)0 },
                         projectile.PlayerId ?? 0, projectile.OwnerIsSuper, projectile.FromTower);
                     break;
                 case BoxSpawnEvent box: world.SpawnBox(world.GetFreeId(), box.Position); break;
@@ -223,13 +234,5 @@ public sealed class GameServerIdProvider : IIdProvider
             world.ReturnFreeId(id);
         }
         world._despawnEvents.Clear();
-    }
-
-    // Bots (no intent here) and tower shots (no owner) take the world's tick.
-    PredictionId Tag(World world, byte? owner)
-    {
-        if (owner is not byte player) return new PredictionId { _tick = world._tick };
-        int intentTick = player >= 1 && player <= _intents.Length ? _intents[player - 1]._tick : -1;
-        return new PredictionId { _tick = intentTick >= 0 ? intentTick : world._tick, _ownerId = player, _predictionId = ++_shotsPerOwner[player] };
     }
 }
