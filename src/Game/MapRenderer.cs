@@ -4,6 +4,7 @@ using Hellmets.Core.ECS;
 using Hellmets.Core.ECS.Entities;
 using Hellmets.Core.ECS.MathTypes;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Hellmets.Game
 {
@@ -186,8 +187,11 @@ namespace Hellmets.Game
             // ApplyCutouts call; DrawMap itself never applies them.
             if (!_mapCreated || _builtHeightMap == null || _cutoutAreas.Count == 0) return;
 
-            // Only the filter gets the cut mesh; the collider keeps the uncut surface.
+            // Only the filter gets the cut mesh; the collider keeps the uncut surface. A mesh this
+            // replaces is destroyed unless the collider still holds it.
+            var replaced = meshFilter.sharedMesh;
             meshFilter.mesh = BuildMesh(_builtHeightMap, BuildCutoutMask(_builtHeightMap, _cutoutAreas));
+            if (replaced != meshCollider.sharedMesh) Destroy(replaced);
 
             // The burrows cut through the dressing as well.
             if (generateSplatmap && detailScatter && _lastWorld != null)
@@ -364,8 +368,11 @@ namespace Hellmets.Game
             if (ti < triangles.Length) Array.Resize(ref triangles, ti);
             
             // Build mesh
+            // 32-bit indices, as grids from 256 x 256 samples on have more vertices than 16 bits
+            // can address.
             var mesh = new Mesh
             {
+	            indexFormat = IndexFormat.UInt32,
 	            vertices  = vertices,
 	            triangles = triangles,
 	            uv        = uvs

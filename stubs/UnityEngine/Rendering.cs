@@ -11,13 +11,19 @@ public sealed class Mesh : Object
     int[] _triangles = Array.Empty<int>();
     Vector2[] _uv = Array.Empty<Vector2>();
     static T[] Copy<T>(T[] source) => source == null ? Array.Empty<T>() : (T[])source.Clone();
-    public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
+    public IndexFormat indexFormat { get; set; }
+    // 16-bit indices address at most 65535 vertices; a larger array is refused, as the engine does.
+    public Vector3[] vertices
+    {
+        get => Copy(_vertices);
+        set { if (indexFormat == IndexFormat.UInt16 && value?.Length > 65535) Debug.LogError($"Mesh {name}: {value.Length} vertices need 32-bit indices."); else _vertices = Copy(value); }
+    }
     public int[] triangles { get => Copy(_triangles); set => _triangles = Copy(value); }
     public Vector2[] uv { get => Copy(_uv); set => _uv = Copy(value); }
     public void RecalculateNormals() { }
     public void RecalculateTangents() { }
     public void RecalculateBounds() { }
-    internal Mesh Copy() => new Mesh { name = name + " Instance", _vertices = _vertices, _triangles = _triangles, _uv = _uv };
+    internal Mesh Copy() => new Mesh { name = name + " Instance", indexFormat = indexFormat, _vertices = _vertices, _triangles = _triangles, _uv = _uv };
 }
 
 public class MeshFilter : Component

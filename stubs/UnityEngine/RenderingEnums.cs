@@ -5,3 +5,4 @@ public enum ShadowCastingMode { Off, On }
 public enum LightProbeUsage { Off, BlendProbes }
 public enum ReflectionProbeUsage { Off, BlendProbes }
 public enum AmbientMode { Skybox, Trilight }
+public enum IndexFormat { UInt16, UInt32 }

@@ -42,6 +42,7 @@ public class ViewsTests
         map.DrawMap(OneBase(heights));
         Mesh mesh = filter.sharedMesh;
         Assert.Same(mesh, collider.sharedMesh);
+        Assert.Equal(257 * 257, MapRenderer.BuildMesh(new byte[257, 257]).vertices.Length);
         Assert.Equal((32 * 32 * 6, 5f), (mesh.triangles.Length, mesh.vertices[3 * 33 + 31].y));
         for (int i = 0; i < 40; i++)
         {
@@ -135,6 +136,12 @@ public class ViewsTests
         _renderer.ApplyWorld(_world);
         Assert.False(view.gameObject.activeSelf);
         Near(tower._position.FromVec3(), Named("Tower Debris(Clone)").Single().transform.position);
+
+        // Reused for a neutral tower, the pooled view drops the red tint.
+        _world.SpawnTower(200, 0, tower._position);
+        _renderer.ApplyWorld(_world);
+        Assert.True(view.gameObject.activeSelf);
+        Assert.NotEqual(Color.red, Find(view, "Model").GetComponent<Renderer>().sharedMaterial.color);
     }
 
     [Fact]

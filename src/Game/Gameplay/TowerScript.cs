@@ -19,6 +19,7 @@ namespace Hellmets.Game.Gameplay
         private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
         private static readonly Color FlashColor = new Color(4f, 4f, 4f, 1f); // over-bright, needs Bloom to read as a flash
         private Renderer[] _renderers;
+        private Material[][] _untintedMaterials;
         private MaterialPropertyBlock _flashPropertyBlock;
         private float _flashTimer;
         /// <summary>
@@ -29,6 +30,7 @@ namespace Hellmets.Game.Gameplay
         private void Awake()
         {
             _renderers = GetComponentsInChildren<Renderer>(true);
+            _untintedMaterials = Array.ConvertAll(_renderers, r => r.sharedMaterials);
             _flashPropertyBlock = new MaterialPropertyBlock();
         }
 
@@ -123,9 +125,16 @@ namespace Hellmets.Game.Gameplay
         private void ApplyTeamColor(byte ownerId)
         {
             // Owner ids are 1-based into the colours array. 0 or anything past the array end
-            // leaves the material untinted.
+            // puts the untinted materials back, so a reused tower drops its last owner's tint.
             if (ownerId < 1 || ownerId > MatchData.Instance.colors.Length)
             {
+                for (int i = 0; i < _renderers.Length; i++)
+                {
+                    if (_renderers[i])
+                    {
+                        _renderers[i].sharedMaterials = _untintedMaterials[i];
+                    }
+                }
                 return;
             }
 
