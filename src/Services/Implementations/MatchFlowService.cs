@@ -27,6 +27,11 @@ namespace Hellmets.Services.Implementations
         private CancellationTokenSource _pollCancellation;
         private bool _pollingStarted;
         /// <summary>
+        /// The match whose start has been acted on, so later data changes with the flag still set
+        /// do not start it again.
+        /// </summary>
+        private Guid _startedMatchId;
+        /// <summary>
         /// Makes the command-line invite usable once per process, even if it is invalid.
         /// </summary>
         private bool _pendingInviteTaken;
@@ -208,7 +213,7 @@ namespace Hellmets.Services.Implementations
             RaiseLobbyState();
 
             // Guards against polling twice, since data changes repeat after the flag is set.
-            if (_pollingStarted || _lobby.GetData("started") != "1")
+            if (_pollingStarted || _startedMatchId == _matchId || _lobby.GetData("started") != "1")
             {
                 return;
             }
@@ -330,6 +335,9 @@ namespace Hellmets.Services.Implementations
                 return;
             }
             _pollingStarted = true;
+            _startedMatchId = _matchId;
+            // A poll that ended by success or failure leaves its source behind.
+            _pollCancellation?.Dispose();
             _pollCancellation = new CancellationTokenSource();
             // Fire-and-forget; PollUntilReady catches its own errors so none go unobserved.
             _ = PollUntilReady(_matchId, _pollCancellation.Token);
@@ -362,6 +370,8 @@ namespace Hellmets.Services.Implementations
                     }
 
                     MatchStatusDto status = await _matchApi.GetStatus(matchId);
+                    // Leaving while the request ran cancels it: no allocation after the lobby is gone.
+                    cancellationToken.ThrowIfCancellationRequested();
                     if (status.State == MatchState.Failed)
                     {
                         Fail(status.FailureReason ?? "Es konnte kein Spielserver zugeteilt werden.");
@@ -371,7 +381,7 @@ namespace Hellmets.Services.Implementations
                     // Ready without an address keeps polling until the deadline.
                     if (status.State == MatchState.Ready && !string.IsNullOrEmpty(status.Ip))
                     {
-                        // Cleared so a later start flag can begin a fresh poll.
+                        // Cleared so the next match's start can begin a fresh poll.
                         _pollingStarted = false;
                         OnGameAllocated?.Invoke(new GameServerInfo
                         {
