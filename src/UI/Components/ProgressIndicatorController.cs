@@ -92,8 +92,11 @@ namespace Hellmets.UI.Components
             _messageLabel.style.display = showMessage ? DisplayStyle.Flex : DisplayStyle.None;
             _messageLabel.text = message;
 
-            // Snapshot first so Hide can put focus back where the player had it.
-            _focusBeforeShow = _backdrop.panel?.focusController?.focusedElement as VisualElement;
+            // Snapshot first so Hide can put focus back where the player had it. A Display while
+            // already shown finds the backdrop focused and keeps the earlier snapshot.
+            var focused = _backdrop.panel?.focusController?.focusedElement as VisualElement;
+            if (focused != _backdrop)
+                _focusBeforeShow = focused;
             _backdrop.style.display = DisplayStyle.Flex;
             _spinAnimation.Resume();
 
@@ -101,7 +104,8 @@ namespace Hellmets.UI.Components
             // reach its handlers. Skip the focus move if the backdrop is hidden by then.
             _backdrop.schedule.Execute(() =>
             {
-                if (_backdrop.resolvedStyle.display == DisplayStyle.None)
+                // The inline style, as the resolved one lags until the next layout pass.
+                if (_backdrop.style.display == DisplayStyle.None)
                     return;
                 _backdrop.Focus();
             });
