@@ -57,6 +57,7 @@ namespace Hellmets.Networking
         [SerializeField] private int devOpponentCount = 1;
 
         private int _lastMinimapTick = -1;
+        private int _lastTimeSecond = -1;
 
         /// <summary>
         /// Ring buffers indexed by tick % 1024; the networked session shares these same arrays, so
@@ -194,9 +195,10 @@ namespace Hellmets.Networking
             }
 
             // Restzeit-Anzeige. Sekunden-Raster reicht für MM:SS,
-            // daher nur einmal pro Sekunde formatieren.
-            if (_tickDriver.CurrentTick % tickRate == 0)
+            // daher nur einmal pro Sekunde formatieren, auch wenn ein Frame den vollen Tick überspringt.
+            if (_tickDriver.CurrentTick / tickRate != _lastTimeSecond)
             {
+                _lastTimeSecond = _tickDriver.CurrentTick / tickRate;
                 int remainingTicks = current.GetRemainingTicks();
                 // int.MaxValue means the match has no time limit.
                 if (remainingTicks == int.MaxValue)
@@ -288,10 +290,15 @@ namespace Hellmets.Networking
 
             // Save for later
             string[] splitIpPort = ipPort.Split(':');
+            if (splitIpPort.Length != 2 || !int.TryParse(splitIpPort[1], out int port))
+            {
+                Debug.LogWarning("Expected IP:Port, got " + ipPort);
+                return;
+            }
             _connectionInfoProvider.SetGameServerInfo(new()
             {
                 Ip = splitIpPort[0],
-                Port = Convert.ToInt32(splitIpPort[1])
+                Port = port
             });
 
             // BTN: Attempt to connect to the specified IP:Port from input field

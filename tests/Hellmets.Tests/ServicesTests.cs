@@ -213,10 +213,18 @@ public class MatchFlowTests : BackendTestBase
         Assert.Equal(new byte[] { 2, 2 }, _state.Players.Select(player => player.Team));
         Assert.Equal(new byte[] { 0, 3 }, _state.BotTeams);
 
+        int started = 0;
+        _flow.OnHostStarted += () => started++;
         Run(() => _flow.StartAsync());
         Until(() => _allocated != null);
         Assert.Equal("1", LobbyData("started"));
         Assert.True(_allocated.Ip == "127.0.0.1" && _allocated.Port > 0 && _allocated.JoinTicket.Length > 0);
+
+        // Later data changes, with the flag still set, start nothing again.
+        _allocated = null;
+        Run(() => _flow.SetBotTeamAsync(0, 1));
+        Run(() => Task.Delay(500));
+        Assert.True(started == 1 && _allocated == null);
 
         bool closed = false;
         _flow.OnLobbyClosed += () => closed = true;
@@ -320,8 +328,13 @@ public class ServiceUiAndRootTests
         busy.Show("ohne View");
         busy.Hide();
         SceneManager.LoadScene("Boot");
+        VisualElement root = Root(First<Hellmets.UI.Components.ProgressIndicatorController>());
+        var menu = new Button(null);
+        root.Add(menu);
+        menu.Focus();
         busy.Show("Verbinde...");
-        Label label = Root(First<Hellmets.UI.Components.ProgressIndicatorController>()).Q<Label>();
+        EngineLoop.RunFrame();
+        Label label = root.Q<Label>();
         Assert.True(Shown(label));
         busy.Show();
         Assert.False(Shown(label));
@@ -333,5 +346,7 @@ public class ServiceUiAndRootTests
         busy.Hide();
         busy.SetMessage("zu spaet");
         Assert.False(Shown(label));
+        // The later Displays, with the backdrop focused, keep the player's focus for Hide.
+        Assert.Same(menu, menu.focusController.focusedElement);
     }
 }
