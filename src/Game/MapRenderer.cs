@@ -491,10 +491,8 @@ namespace Hellmets.Game
 	        
 	        var pixels  = new Color32[width * height];
 	        
-	        // The names are swapped against their axes, but centerZ is used for x and centerX for
-	        // z below, so the ring sits at the true map centre.
-	        var centerZ = cellsX * 0.5f;
-	        var centerX = cellsZ * 0.5f;
+	        var centerX = cellsX * 0.5f;
+	        var centerZ = cellsZ * 0.5f;
 
 	        for (var y = 0; y < height; y++)
 	        {
@@ -551,8 +549,8 @@ namespace Hellmets.Game
 
 			        if (settings.centerRadius > 0f)
 			        {
-				        var dirX     = gridX - centerZ;
-				        var dirZ     = gridZ - centerX;
+				        var dirX     = gridX - centerX;
+				        var dirZ     = gridZ - centerZ;
 				        var distance = Mathf.Sqrt(dirX * dirX + dirZ * dirZ);
 				        var falloff  = settings.centerRadius + noiseB * settings.noiseStrength * settings.centerFalloff;
 
@@ -648,7 +646,7 @@ namespace Hellmets.Game
 
 				// The result is held to 0..1, so a span of 8 height units or more counts as full
 				// relief.
-				relief[z * cellsX + x] = Mathf.Clamp01(best / 1f);
+				relief[z * cellsX + x] = Mathf.Clamp01(best);
 			}
 
 			return relief;

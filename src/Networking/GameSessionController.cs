@@ -71,7 +71,7 @@ namespace Hellmets.Networking
         private System.Numerics.Vector3 _minimapCenter;
         private IntentBuilder _intentBuilder;
 
-        private int _localePlayerId;
+        private int _localPlayerId;
 
         private bool _started;
 
@@ -134,14 +134,14 @@ namespace Hellmets.Networking
         {
             // Player id 0 means Init has not run yet, so there is no local base to read from the
             // buffers.
-            if (_localePlayerId == 0 || !_started)
+            if (_localPlayerId == 0 || !_started)
                 return;
 
             // Aktueller Weltzustand für die meisten HUD-Abfragen
             World current = _stateData[(_tickDriver.CurrentTick + 0b11_1111_1111) % 1024];
 
-            Hellmets.Core.ECS.Entities.BaseState localPlayerBase = new Hellmets.Core.ECS.Entities.BaseState();
-            current.GetBaseById((byte)_localePlayerId, ref localPlayerBase);
+            BaseState localPlayerBase = new BaseState();
+            current.GetBaseById((byte)_localPlayerId, ref localPlayerBase);
             ingameHud.SetBuildOrder(localPlayerBase._boxOrderType, current._weaponSet.GetReward(localPlayerBase._boxOrderType));
 
             // An index of -1 means the base has no active hellmet, so the HUD follows the base
@@ -149,7 +149,7 @@ namespace Hellmets.Networking
             if (localPlayerBase._activeHellmetIndex != -1)
             {
                 byte currentHellmetId = localPlayerBase._hellmetIds[localPlayerBase._activeHellmetIndex];
-                Hellmets.Core.ECS.Entities.HellmetState currentHellmet = new Hellmets.Core.ECS.Entities.HellmetState();
+                HellmetState currentHellmet = new HellmetState();
                 current.GetHellmetById(currentHellmetId, ref currentHellmet);
                 ingameHud.SetAmmo(currentHellmet._ammo);
                 ingameHud.SetHealth(currentHellmet._health);
@@ -160,7 +160,7 @@ namespace Hellmets.Networking
                 int?[] percentages = new int?[4];
                 WeaponType[] currentWeaponTypes = new WeaponType[4];
                 bool[] isSuperHellmet = new bool[4];
-                Hellmets.Core.ECS.Entities.HellmetState hellmet = new Hellmets.Core.ECS.Entities.HellmetState();
+                HellmetState hellmet = new HellmetState();
                 for (int i = 0; i < localPlayerBase._hellmetIds.Length; ++i)
                 {
                     // A -1 lookup result means the hellmet is gone; its slot is shown empty rather
@@ -350,7 +350,7 @@ namespace Hellmets.Networking
             _tickDriver.SetRunning(false);
             _started = false;
 
-            endScreen.ShowResult(result, _localePlayerId);
+            endScreen.ShowResult(result, _localPlayerId);
         }
 
         private void OnHelloReceived() => hud.SwitchToStartButton();
@@ -365,7 +365,7 @@ namespace Hellmets.Networking
 
         private void Init(World world, int playerId)
         {
-            _localePlayerId = playerId;
+            _localPlayerId = playerId;
             // Ids start at 1, so colors[playerId - 1] maps player 1 to the first color.
             MatchData.Instance.LocalBaseId = (byte)playerId;
 
@@ -385,7 +385,7 @@ namespace Hellmets.Networking
                 new int?[] { 100, 100, null, null },
                 0);
             ingameHud.BuildWheel.SetWeaponSet(world._weaponSet);
-            _intentBuilder.Init(_inputHandler.PlayerInput, _localePlayerId, ingameHud.BuildWheel);
+            _intentBuilder.Init(_inputHandler.PlayerInput, _localPlayerId, ingameHud.BuildWheel);
             _intentBuilder.MenuPressed += OnMenuPressed;
             ingameHud.PauseMenu.OpenStateChanged += OnPauseMenuOpenChanged;
             // Leaving from the pause menu takes the same path as the end screen's quit.
@@ -413,7 +413,7 @@ namespace Hellmets.Networking
             worldRenderer.ApplyWorld(newState);
 
             // Local events effects spawn
-            worldRenderer.ExecuteOwnEvents(newState, _localePlayerId);
+            worldRenderer.ExecuteOwnEvents(newState, _localPlayerId);
         }
 
         public void PostTick(int tick, float deltaTime)

@@ -42,17 +42,16 @@ namespace Hellmets.Game.Gameplay
             if ((transform.position - _startPos).sqrMagnitude < _maxLength * _maxLength)
             {
                 var movement = moveSpeed * Time.deltaTime;
-                var toto = (transform.position - _startPos).magnitude + movement;
-                // Clamps the last step onto the end point: toto - remainder is exactly _maxLength.
-                // E.g. max 10, now at 9.5, 100 * 0.016 = 1.6 gives toto 11.1, placed at 10.
-                if (toto > _maxLength)
+                var distance = (transform.position - _startPos).magnitude + movement;
+                // Clamps the last step onto the end point.
+                // E.g. max 10, now at 9.5, 100 * 0.016 = 1.6 gives distance 11.1, placed at 10.
+                if (distance > _maxLength)
                 {
-                    var remainder = toto - _maxLength;
-                    transform.position = _startPos + transform.forward * (toto - remainder);
+                    transform.position = _startPos + transform.forward * _maxLength;
                 }
                 else
                 {
-                    transform.position = _startPos + transform.forward * toto;
+                    transform.position = _startPos + transform.forward * distance;
                 }
             }
 

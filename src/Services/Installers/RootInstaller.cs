@@ -1,5 +1,6 @@
 using System;
 using Hellmets.Boot;
+using Hellmets.Core.Networking;
 using Hellmets.Services.Implementations;
 using Hellmets.Services.Implementations.Local;
 using Hellmets.Services.Implementations.Offline;
@@ -14,7 +15,7 @@ namespace Hellmets.Services.Installers
 {
     public class RootInstaller : MonoBehaviour, IInstaller
     {
-        private static string GetIp()
+        private static string GetBaseUrl()
         {
             return Environment.GetEnvironmentVariable("HELLMETS_API_URL") ?? "https://api.hellmets.example/";
         }
@@ -43,29 +44,29 @@ namespace Hellmets.Services.Installers
         {
             // connectionInfoProvider
             builder
-                .RegisterType(typeof(Hellmets.Services.Implementations.Local.ConnectionInfoProvider), new[] {
-                            typeof(Hellmets.Services.Interfaces.IConnectionInfoProvider)}, Reflex.Enums.Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+                .RegisterType(typeof(ConnectionInfoProvider), new[] {
+                            typeof(IConnectionInfoProvider)}, Lifetime.Singleton, Resolution.Eager);
 
             // inputHandler
             builder
-                .RegisterType(typeof(Hellmets.Boot.InputHandler), new[] { typeof(Hellmets.Services.Interfaces.IInputHandler) }, Reflex.Enums.Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+                .RegisterType(typeof(InputHandler), new[] { typeof(IInputHandler) }, Lifetime.Singleton, Resolution.Eager);
 
             // audioManager
             builder
-                .RegisterType(typeof(Hellmets.Services.Implementations.AudioManager), new[] { typeof(Hellmets.Services.Interfaces.IAudioManager) }, Reflex.Enums.Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+                .RegisterType(typeof(AudioManager), new[] { typeof(IAudioManager) }, Lifetime.Singleton, Resolution.Eager);
 
             // confirmationBox
             builder
-                .RegisterType(typeof(Hellmets.Services.Implementations.ConfirmationBoxService), new[] { typeof(Hellmets.Services.Interfaces.IConfirmationBox) }, Reflex.Enums.Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+                .RegisterType(typeof(ConfirmationBoxService), new[] { typeof(IConfirmationBox) }, Lifetime.Singleton, Resolution.Eager);
 
             // progressIndicator
             builder
-                .RegisterType(typeof(Hellmets.Services.Implementations.ProgressIndicatorService), new[] { typeof(Hellmets.Services.Interfaces.IProgressIndicator) }, Reflex.Enums.Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
+                .RegisterType(typeof(ProgressIndicatorService), new[] { typeof(IProgressIndicator) }, Lifetime.Singleton, Resolution.Eager);
 
             // skinProvider
             builder
-                .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
-            builder.RegisterType(typeof(Hellmets.Core.Networking.NetworkManager), new[] { typeof(Hellmets.Core.Networking.NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
+                .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Resolution.Eager);
+            builder.RegisterType(typeof(NetworkManager), new[] { typeof(NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
 
             OfflineState offlineState = new OfflineState();
 
@@ -80,16 +81,14 @@ namespace Hellmets.Services.Installers
             builder
                 .RegisterFactory<IDiscordService>(container =>
                 {
-                    OfflineDiscordService gameApiClient = new OfflineDiscordService();
-                    return gameApiClient;
+                    return new OfflineDiscordService();
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // lobbyService
             builder
                 .RegisterFactory<ILobbyService>(container =>
                 {
-                    return
-                    new OfflineLobbyService();
+                    return new OfflineLobbyService();
                 }, Lifetime.Singleton, Resolution.Lazy);
 
             // gameApiClient
@@ -129,7 +128,7 @@ namespace Hellmets.Services.Installers
 
             // The same base address feeds both the platform auth client and the general API
             // client.
-            string ip = GetIp();
+            string baseUrl = GetBaseUrl();
 
             // connectionInfoProvider
             builder
@@ -154,15 +153,15 @@ namespace Hellmets.Services.Installers
 
             // skinProvider
             builder
-                .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Reflex.Enums.Resolution.Eager);
-            builder.RegisterType(typeof(Hellmets.Core.Networking.NetworkManager), new[] { typeof(Hellmets.Core.Networking.NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
+                .RegisterType(typeof(ResourcesSkinProvider), new[] { typeof(ISkinProvider) }, Lifetime.Singleton, Resolution.Eager);
+            builder.RegisterType(typeof(NetworkManager), new[] { typeof(NetworkManager) }, Lifetime.Singleton, Resolution.Lazy);
 
-            // apiClientFactory
+            // platformApiClient
             builder
                 .RegisterFactory<IPlatformApiClient>(container =>
                 {
                     // Lazy, but resolved as soon as an eager client that depends on it is built.
-                    return new PlatformAuthClient(ip);
+                    return new PlatformAuthClient(baseUrl);
                 }, Lifetime.Singleton, Resolution.Lazy);
 
             // lobbyService
@@ -175,8 +174,7 @@ namespace Hellmets.Services.Installers
                 {
                     // Eager, so the Discord client is created and given its application id at
                     // container build time, before any status is published.
-                    DiscordService discordService = new DiscordService(discordAppId);
-                    return discordService;
+                    return new DiscordService(discordAppId);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // gameApiClient
@@ -185,48 +183,43 @@ namespace Hellmets.Services.Installers
                 {
                     // Registered before IApiClient, which is fine because Reflex resolves by
                     // contract when the factory runs, not by registration order.
-                    IPlatformApiClient apiClientFactory = container.Resolve<IPlatformApiClient>();
-                    IApiClient localApiClient = container.Resolve<IApiClient>();
-                    GameApiClient gameApiClient = new GameApiClient(apiClientFactory, localApiClient);
-                    return gameApiClient;
+                    IPlatformApiClient platformApiClient = container.Resolve<IPlatformApiClient>();
+                    IApiClient apiClient = container.Resolve<IApiClient>();
+                    return new GameApiClient(platformApiClient, apiClient);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // apiClient
             builder
                 .RegisterFactory<IApiClient>(container =>
                 {
-                    IPlatformApiClient apiClientFactory = container.Resolve<IPlatformApiClient>();
+                    IPlatformApiClient platformApiClient = container.Resolve<IPlatformApiClient>();
                     // Each API client below shares this one singleton, so auth state held by it is
                     // common to match, shop and purchase calls.
-                    ApiClient localApiClient = new ApiClient(ip, apiClientFactory);
-                    return localApiClient;
+                    return new ApiClient(baseUrl, platformApiClient);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // matchApiClient
             builder
                 .RegisterFactory<IMatchApiClient>(container =>
                 {
-                    IApiClient localApiClient = container.Resolve<IApiClient>();
-                    MatchApiClient matchApiClient = new MatchApiClient(localApiClient);
-                    return matchApiClient;
+                    IApiClient apiClient = container.Resolve<IApiClient>();
+                    return new MatchApiClient(apiClient);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // shopApiClient
             builder
                 .RegisterFactory<IShopApiClient>(container =>
                 {
-                    IApiClient localApiClient = container.Resolve<IApiClient>();
-                    ShopApiClient shopApiClient = new ShopApiClient(localApiClient);
-                    return shopApiClient;
+                    IApiClient apiClient = container.Resolve<IApiClient>();
+                    return new ShopApiClient(apiClient);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // currencyPurchaseApiClient
             builder
                 .RegisterFactory<ICurrencyPurchaseApiClient>(container =>
                 {
-                    IApiClient localApiClient = container.Resolve<IApiClient>();
-                    CurrencyPurchaseApiClient currencyPurchaseApiClient = new CurrencyPurchaseApiClient(localApiClient);
-                    return currencyPurchaseApiClient;
+                    IApiClient apiClient = container.Resolve<IApiClient>();
+                    return new CurrencyPurchaseApiClient(apiClient);
                 }, Lifetime.Singleton, Resolution.Eager);
 
             // currencyPurchaseFlow
@@ -234,8 +227,7 @@ namespace Hellmets.Services.Installers
                 .RegisterFactory<ICurrencyPurchaseFlow>(container =>
                 {
                     ICurrencyPurchaseApiClient currencyPurchaseApiClient = container.Resolve<ICurrencyPurchaseApiClient>();
-                    SteamCurrencyPurchaseFlow currencyPurchaseFlow = new SteamCurrencyPurchaseFlow(currencyPurchaseApiClient);
-                    return currencyPurchaseFlow;
+                    return new SteamCurrencyPurchaseFlow(currencyPurchaseApiClient);
                 }, Lifetime.Singleton, Resolution.Lazy);
 
             // matchFlow
@@ -247,8 +239,7 @@ namespace Hellmets.Services.Installers
                     ILobbyService lobbyService = container.Resolve<ILobbyService>();
                     IMatchApiClient matchApiClient = container.Resolve<IMatchApiClient>();
                     IDiscordService discordService = container.Resolve<IDiscordService>();
-                    MatchFlowService matchFlow = new MatchFlowService(lobbyService, matchApiClient, discordService);
-                    return matchFlow;
+                    return new MatchFlowService(lobbyService, matchApiClient, discordService);
                 }, Lifetime.Singleton, Resolution.Lazy);
         }
     }
