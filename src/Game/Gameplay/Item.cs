@@ -96,7 +96,7 @@ namespace Hellmets.Game.Gameplay
             grayBox.SetActive(false);
         }
 
-        public void Init(ItemState state, Core.ECS.Entities.World world)
+        public void Init(ItemState state, World world)
         {
             // The position is written before smoothing is switched on.
             transform.position = state._position.FromVec3();

@@ -231,7 +231,7 @@ namespace Hellmets.Game.Gameplay
                 return s_quad;
             }
 
-            var mesh = new Mesh
+            s_quad = new Mesh
             {
                 name = "ItemGlowQuad",
                 hideFlags = HideFlags.DontSave,
@@ -251,7 +251,6 @@ namespace Hellmets.Game.Gameplay
                 },
                 triangles = new[] {0, 2, 1, 2, 3, 1}
             };
-            s_quad = mesh;
             s_quad.RecalculateNormals();
             s_quad.RecalculateBounds();
             return s_quad;

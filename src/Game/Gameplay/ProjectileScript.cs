@@ -46,7 +46,7 @@ namespace Hellmets.Game.Gameplay
         /// </summary>
         Collider[] colliders = new Collider[10];
 
-        public void Init(ProjectileState state, Core.ECS.Entities.World world)
+        public void Init(ProjectileState state, World world)
         {
             transform.position = state._position.FromVec3();
             switch (state._projectileType)

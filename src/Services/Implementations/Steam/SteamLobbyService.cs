@@ -307,7 +307,7 @@ namespace Hellmets.Services.Implementations.Steam
             // Steam returns lobbies by index, valid for indices below m_nLobbiesMatching from this
             // result.
             List<LobbyInfo> lobbies = new List<LobbyInfo>((int) result.m_nLobbiesMatching);
-            for (int i = 0; i < (long) result.m_nLobbiesMatching; i++)
+            for (int i = 0; i < result.m_nLobbiesMatching; i++)
             {
                 CSteamID lobby = SteamMatchmaking.GetLobbyByIndex(i);
                 lobbies.Add(new LobbyInfo
